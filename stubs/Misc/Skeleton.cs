@@ -1,0 +1,3 @@
+using System;
+namespace Steamworks { public static class SteamUserStats {} }
+namespace Fungus { public class Flowchart {} }
