@@ -434,8 +434,8 @@ namespace NovelGame
                         SEManager.Instance.PlaySEWithProgressCallback(knockdownSettings.landingSEName,
                             100f,
                             () => { this.ScenarioAdvance(nextFlag, ref scenarioAdvanced); },
-                            volume: 1f,
-                            pitch: -1f
+                            volumeScale: 1f,
+                            stopAfterSeconds: -1f
                         );
                     }
                     else

@@ -158,7 +158,7 @@ namespace NovelGame.CommandSystem
 
             ModernDebugTrace.Log(
                 "Choice",
-                $"TryCommitSelection. id={choice.ChoiceId}, label={choice.Label}",
+                $"TryCommitSelection. id={choice.ChoiceId}, label={choice.ChoiceLabel}",
                 null);
             // The session is ended and the mode reset before the flow step runs, so flow handlers
             // see Novel mode and no open session. The chosen item is already copied into the out

@@ -71,7 +71,7 @@ namespace NovelGame.CommandSystem
 
         public bool CanRoute(ScriptCommandRequest request)
         {
-            return ResolveRouteTarget(request) != ScriptCommandRouteTarget.None;
+            return ResolveRouteTarget(request) != ScriptCommandRouteTarget.Unsupported;
         }
 
         public ScriptCommandRouteTarget ResolveRouteTarget(string commandName)
@@ -87,7 +87,7 @@ namespace NovelGame.CommandSystem
             // The route comes from CommandResolver, not from the route catalog. The two must
             // agree, or GetRouteDefinitions will list routes that behave differently.
             InputEvent inputEvent = InputEvent.FromScriptCommand(request, "ScriptCommand");
-            CommandIntent intent = CommandResolver.Instance.Resolve(inputEvent);
+            ResolvedCommand intent = CommandResolver.Instance.Resolve(inputEvent);
             return intent.ScriptRouteTarget;
         }
 

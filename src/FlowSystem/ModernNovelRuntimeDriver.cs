@@ -89,20 +89,20 @@ namespace NovelGame.FlowSystem
             }
 
             // Ticking comes before the wait and advance checks so this frame's text feed, auto or
-            // skip timing can end a wait or request an advance before it is tested. linesRead and
-            // fontRead are always passed as true, so read-skip-only never holds skip back here.
+            // skip timing can end a wait or request an advance before it is tested. isCurrentLineRead and
+            // canAdvanceLine are always passed as true, so read-skip-only never holds skip back here.
             _ = NovelAdvanceService.Instance.TryTick(new NovelTickRequest(
-                deltaTimeSeconds: Time.deltaTime,
-                autoEnabled: ModernCurrentSessionStore.Instance.IsAutoEnabled,
-                skipEnabled: ModernCurrentSessionStore.Instance.IsSkipEnabled,
+                deltaTime: Time.deltaTime,
+                isAutoEnabled: ModernCurrentSessionStore.Instance.IsAutoEnabled,
+                isSkipEnabled: ModernCurrentSessionStore.Instance.IsSkipEnabled,
                 readSkipOnly: _readSkipOnly,
-                linesRead: true,
-                fontRead: true,
+                isCurrentLineRead: true,
+                canAdvanceLine: true,
                 textFeedIntervalSeconds: _textFeedIntervalSeconds,
                 autoAdvanceDelaySeconds: _autoAdvanceDelaySeconds,
                 skipAdvanceDelaySeconds: _skipAdvanceDelaySeconds,
-                autoAdvanceSpeedMultiplier: 1f,
-                skipAdvanceSpeedMultiplier: 1f));
+                normalTimeScale: 1f,
+                skipTimeScale: 1f));
 
             // While a wait command is pending, line advance is not checked at all.
             if (_isWaitingForWaitCommand)
@@ -334,11 +334,11 @@ namespace NovelGame.FlowSystem
             // The logical character count drives the text feed timing in NovelAdvanceService.
             int logicalCharacterCount = MainTextController.GetTextDisplayMetrics(line.BodyText).LogicalCharacterCount;
             NovelAdvanceService.Instance.BeginLine(new CurrentLineRequest(
-                fileId: _activeFile.FileId,
+                scenarioId: _activeFile.FileId,
                 lineIndex: _lineIndex,
                 speakerName: line.SpeakerName,
-                bodyText: line.BodyText,
-                logicalCharacterCount: logicalCharacterCount));
+                lineText: line.BodyText,
+                displayCharacterCount: logicalCharacterCount));
             _isWaitingForLineAdvance = true;
             return true;
         }
@@ -556,6 +556,16 @@ namespace NovelGame.FlowSystem
             public IReadOnlyList<string> Arguments { get; }
             public string SpeakerName { get; }
             public string BodyText { get; }
+
+            private ParsedScriptLine(bool isEmpty, bool isCommand, string commandName, IReadOnlyList<string> arguments, string speakerName, string bodyText)
+            {
+                IsEmpty = isEmpty;
+                IsCommand = isCommand;
+                CommandName = commandName;
+                Arguments = arguments;
+                SpeakerName = speakerName;
+                BodyText = bodyText;
+            }
 
             /// <summary>
             /// Column layout: [0] row type, [1] not read, [2] command name or speaker, [3] the

@@ -10,6 +10,12 @@ namespace NovelGame.InputSystem
     /// </summary>
     public readonly struct InteractionStateContentRule
     {
+        public InteractionStateContentRule(IReadOnlyList<string> enabledContentIds, IReadOnlyList<string> visibleContentIds)
+        {
+            EnabledContentIds = enabledContentIds;
+            VisibleContentIds = visibleContentIds;
+        }
+
         public IReadOnlyList<string> EnabledContentIds { get; }
         public IReadOnlyList<string> VisibleContentIds { get; }
     }

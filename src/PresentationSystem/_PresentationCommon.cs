@@ -29,4 +29,11 @@ namespace NovelGame.PresentationSystem
         /// </summary>
         void ApplyTo(CurrentNarrativeFacade narrative, CurrentPresentationFacade presentation);
     }
+
+    /// <summary>
+    /// 一時的な演出効果の状態
+    /// </summary>
+    public interface ITransientEffectState
+    {
+    }
 }

@@ -100,7 +100,7 @@ namespace NovelGame.WindowSystem
 
             ModernDebugTrace.Log("UI", $"detailed menu command received. command={command}", this);
 
-            if (command == InteractionCommand.Back || command == InteractionCommand.Cancel)
+            if (command == InteractionCommand.Cancel)
             {
                 return TryHandleBack();
             }

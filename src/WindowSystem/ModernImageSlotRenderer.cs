@@ -123,7 +123,7 @@ namespace NovelGame.WindowSystem
                 _sceneImageCatalog = FindAnyObjectByType<ModernSceneImageCatalog>(FindObjectsInactive.Include);
                 if (_sceneImageCatalog != null && !_hasLoggedSceneCatalogFound)
                 {
-                    ModernDebugTrace.Log("UI", "scene image catalog was discovered. slots=" + _sceneImageCatalog.Count, this);
+                    ModernDebugTrace.Log("UI", "scene image catalog was discovered.", this);
                     _hasLoggedSceneCatalogFound = true;
                 }
             }

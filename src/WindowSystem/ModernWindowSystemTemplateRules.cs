@@ -295,6 +295,17 @@ namespace NovelGame.WindowSystem
 
     public readonly struct HumanSideViewPrefabFamilyDefinition
     {
+        public HumanSideViewPrefabFamilyDefinition(string familyName, string purpose, string requiredUnityComponent, string requiredViewPartComponent, string requiredResponsiveComponent, IReadOnlyList<string> allowedComponents, IReadOnlyList<string> forbiddenComponents)
+        {
+            FamilyName = familyName;
+            Purpose = purpose;
+            RequiredUnityComponent = requiredUnityComponent;
+            RequiredViewPartComponent = requiredViewPartComponent;
+            RequiredResponsiveComponent = requiredResponsiveComponent;
+            AllowedComponents = allowedComponents;
+            ForbiddenComponents = forbiddenComponents;
+        }
+
         public string FamilyName { get; }
         public string Purpose { get; }
         public string RequiredUnityComponent { get; }

@@ -75,7 +75,7 @@ namespace NovelGame.WindowSystem
             ModernDebugTrace.Log("UI", "Text", this);
             // Order matters: interaction, mode and line checks run before the advance-blocked
             // check, and only then is the advance service called.
-            if (!_isInteractionEnabled || store.CurrentMode != ModernCurrentMode.Reading)
+            if (!_isInteractionEnabled || store.CurrentMode != GameSystemMode.Novel)
             {
                 return false;
             }
@@ -137,7 +137,7 @@ namespace NovelGame.WindowSystem
             int visibleCount = Mathf.Clamp(snapshot.VisibleCharacterCount, 0, metrics.LogicalCharacterCount);
 
             bool showAdvanceIndicator =
-                snapshot.CurrentMode == ModernCurrentMode.Reading &&
+                snapshot.CurrentMode == GameSystemMode.Novel &&
                 snapshot.VisibleCharacterCount >= snapshot.DisplayCharacterCount &&
                 !PresentationRequestEmitter.Instance.IsAdvanceBlocked;
 
@@ -165,7 +165,7 @@ namespace NovelGame.WindowSystem
             int visibleCount = Mathf.Clamp(store.VisibleCharacterCount, 0, metrics.LogicalCharacterCount);
 
             bool showAdvanceIndicator =
-                store.CurrentMode == ModernCurrentMode.Reading &&
+                store.CurrentMode == GameSystemMode.Novel &&
                 store.VisibleCharacterCount >= store.DisplayCharacterCount &&
                 !PresentationRequestEmitter.Instance.IsAdvanceBlocked;
 

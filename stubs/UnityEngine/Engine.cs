@@ -37,7 +37,7 @@ namespace UnityEngine
         static Assembly[] _gameAssemblies = Array.Empty<Assembly>();
 
         /// <summary>Hooks of the other stand-ins, run each frame: input first, tweens after the coroutines.</summary>
-        internal static event Action InputPhase, TweenPhase, RenderPhase;
+        internal static event Action InputPhase, TweenPhase, AudioPhase, RenderPhase;
         internal static event Action ResetPhase;
 
         public static bool QuitRequested { get; internal set; }
@@ -103,6 +103,7 @@ namespace UnityEngine
             TweenPhase?.Invoke();
             foreach (var mb in _behaviours.ToArray())
                 if (mb._started && mb.isActiveAndEnabled && !mb._destroyed) Call(mb, "LateUpdate");
+            AudioPhase?.Invoke();
             StepCoroutines(true);
             RenderPhase?.Invoke();
             foreach (var (obj, time) in _timedDestroys.ToArray())
@@ -288,7 +289,7 @@ namespace UnityEngine
             if (c is Behaviour b && b.m_Enabled && !b._enableCalled && c.gameObject.activeInHierarchy && !c._destroyed)
             {
                 b._enableCalled = true;
-                if (c is MonoBehaviour) Call(c, "OnEnable");
+                if (c is MonoBehaviour) Call(c, "OnEnable"); else b.EngineEnabled();
             }
         }
 
@@ -307,7 +308,7 @@ namespace UnityEngine
                 if (c is Behaviour b && b._enableCalled)
                 {
                     b._enableCalled = false;
-                    if (c is MonoBehaviour mb) { StopAllCoroutines(mb); Call(c, "OnDisable"); }
+                    if (c is MonoBehaviour mb) { StopAllCoroutines(mb); Call(c, "OnDisable"); } else b.EngineDisabled();
                 }
                 else if (c is MonoBehaviour mb2) StopAllCoroutines(mb2);
             }
@@ -328,8 +329,8 @@ namespace UnityEngine
         {
             var go = b.gameObject;
             if (go == null || go._isAsset || !b._awoken || !go.activeInHierarchy) return;
-            if (b.m_Enabled && !b._enableCalled) { b._enableCalled = true; if (b is MonoBehaviour) Call(b, "OnEnable"); }
-            else if (!b.m_Enabled && b._enableCalled) { b._enableCalled = false; if (b is MonoBehaviour) Call(b, "OnDisable"); }
+            if (b.m_Enabled && !b._enableCalled) { b._enableCalled = true; if (b is MonoBehaviour) Call(b, "OnEnable"); else b.EngineEnabled(); }
+            else if (!b.m_Enabled && b._enableCalled) { b._enableCalled = false; if (b is MonoBehaviour) Call(b, "OnDisable"); else b.EngineDisabled(); }
         }
 
         // ---- destroy ----
@@ -360,7 +361,7 @@ namespace UnityEngine
                     if (c is Behaviour b && b._enableCalled)
                     {
                         b._enableCalled = false;
-                        if (c is MonoBehaviour) Call(c, "OnDisable");
+                        if (c is MonoBehaviour) Call(c, "OnDisable"); else b.EngineDisabled();
                     }
                     if (c is MonoBehaviour mb) { StopAllCoroutines(mb); _behaviours.Remove(mb); }
                     if (c._awoken && c is MonoBehaviour) Call(c, "OnDestroy");
@@ -383,6 +384,7 @@ namespace UnityEngine
             foreach (var c in go._components.ToArray())
             {
                 if (c is MonoBehaviour mb) { StopAllCoroutines(mb); _behaviours.Remove(mb); if (mb._awoken) Call(mb, "OnDestroy"); }
+                else if (c is Behaviour b && b._enableCalled) { b._enableCalled = false; b.EngineDisabled(); }
                 c._destroyed = true;
             }
             go._destroyed = true;

@@ -170,6 +170,8 @@ namespace UnityEngine
     {
         [SerializeField] internal bool m_Enabled = true;
         internal bool _enableCalled;
+        internal virtual void EngineEnabled() { }
+        internal virtual void EngineDisabled() { }
         public bool enabled
         {
             get => m_Enabled;

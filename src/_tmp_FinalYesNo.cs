@@ -1,0 +1,1 @@
+namespace NovelGame { public class FinalYesNoConfirmController : UnityEngine.MonoBehaviour {} }

@@ -1,2 +1,0 @@
-namespace NovelGame { public class GameControls {} public class FinalFileCharacterStripController : UnityEngine.MonoBehaviour { public enum FileCategory { Character, Item, InfoShikinuri, InfoSpirit, InfoEvent } } public class BGMCatalogSO : UnityEngine.ScriptableObject { public class Entry {} } public class FinalYesNoConfirmController : UnityEngine.MonoBehaviour {} }
-namespace NovelGame.PresentationSystem { public interface ITransientEffectState {} }

@@ -1,3 +1,0 @@
-using System;
-namespace DG.Tweening { public class Tween {} public class Tweener : Tween {} public class Sequence : Tween {} public enum Ease { Linear } public static class DOTween {} }
-namespace DG.Tweening.Core { public class TweenerCore<T1,T2,T3> : DG.Tweening.Tweener {} }
