@@ -68,13 +68,15 @@ namespace DG.Tweening
 
         internal override void Evaluate(float t)
         {
-            float time = t * duration;
+            // Only the children whose span meets the stretch passed since last time move, in the direction of travel.
+            float time = t * duration, lo = Math.Min(time, _time), hi = Math.Max(time, _time);
             bool back = time < _time;
             _time = time;
             for (int k = 0; k < items.Count; k++)
             {
                 var (tw, at) = items[back ? items.Count - 1 - k : k];
-                if (tw.started || time >= at) tw.Goto(Mathf.Clamp(time - at, 0f, tw.FullDuration));
+                if (at > hi || at + tw.FullDuration < lo || (!tw.started && time < at)) continue;
+                tw.Goto(Mathf.Clamp(time - at, 0f, tw.FullDuration));
             }
         }
     }

@@ -21,7 +21,7 @@ namespace DG.Tweening
 
         static TweenerCore<Vector3> Rotation(object target, DOGetter<Vector3> getter, DOSetter<Vector3> setter, Vector3 endValue, float duration, RotateMode mode)
         {
-            var t = Vector(target, getter, v => setter(v), endValue, duration);
+            var t = Vector(target, getter, setter, endValue, duration);
             if (mode == RotateMode.Fast)
                 t.onStartup = tw =>
                 {

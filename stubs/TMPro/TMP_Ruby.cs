@@ -39,8 +39,6 @@ namespace TMP_Ruby
         private static readonly Regex RubyToken = new Regex(@"\[ruby;([^\]]*)\]|\[eruby\]");
         private static readonly Regex LegacyOpen = new Regex("<ruby=(\"?)([^>\"]*)\\1>", RegexOptions.IgnoreCase);
         private static readonly Regex LegacyClose = new Regex("</ruby>", RegexOptions.IgnoreCase);
-        // A TMP rich-text tag: shown by nothing, counted by nothing.
-        private static readonly Regex RichTag = new Regex(@"\G<[^<>]+>");
 
         public sealed class RubyTextMetrics
         {
@@ -77,7 +75,7 @@ namespace TMP_Ruby
             return RubyToken.Replace(text, "");
         }
 
-        /// <summary>Prefixes a line height of 1.5 times the font size, so lines with ruby are no taller than others.</summary>
+        /// <summary>Wraps the body in a line height of 1.5 times the font size, so lines with ruby are no taller than others.</summary>
         public static string WrapWithFixedLineHeight(TMP_Text text, string body)
         {
             if (text == null || string.IsNullOrEmpty(body)) return body ?? string.Empty;
@@ -92,57 +90,44 @@ namespace TMP_Ruby
         public static RubyTextMetrics GetTextMetrics(string text)
         {
             text ??= string.Empty;
+            // Visible characters are counted the way TMP_Text counts them (textInfo.characterCount), on a text of our own.
+            var counter = new TextMeshProUGUI();
+            int Visible(string part) { counter.text = part; return counter.textInfo.characterCount; }
+
             var expandedText = new StringBuilder(text.Length + 32);
             var map = new List<int> { 0 };
-            int expanded = 0, pending = 0, pos = 0;
+            int expanded = 0, pending = 0, pos = 0, start = 0;
             string ruby = null;
-
             void Plain(string part)
             {
                 expandedText.Append(part);
-                for (int i = 0; i < part.Length; i++)
+                for (int n = Visible(part); n > 0; n--)
                 {
-                    Match tag = RichTag.Match(part, i);
-                    if (tag.Success) { i += tag.Length - 1; continue; }
                     expanded += 1 + pending;
                     pending = 0;
                     map.Add(expanded);
                 }
             }
-            void CloseGroup(int groupStart)
+            void CloseGroup()
             {
-                string run = "(" + ruby + ")";
-                expandedText.Append("<voffset=0.8em><size=50%>").Append(run).Append("</size></voffset>");
-                int count = VisibleCount(run);
-                if (map.Count - 1 > groupStart) { expanded += count; map[map.Count - 1] = expanded; }
-                else pending += count;
+                string run = "<voffset=0.8em><size=50%>(" + ruby + ")</size></voffset>";
+                expandedText.Append(run);
+                if (map.Count - 1 > start) { expanded += Visible(run); map[map.Count - 1] = expanded; }
+                else pending += Visible(run);
                 ruby = null;
             }
 
-            int start = 0;
             foreach (Match token in RubyToken.Matches(text))
             {
                 Plain(text.Substring(pos, token.Index - pos));
                 pos = token.Index + token.Length;
-                if (ruby != null) CloseGroup(start);
+                if (ruby != null) CloseGroup();
                 if (token.Groups[1].Success) { ruby = token.Groups[1].Value; start = map.Count - 1; }
             }
             Plain(text.Substring(pos));
-            if (ruby != null) CloseGroup(start);
-            if (pending > 0) map[map.Count - 1] += pending;
+            if (ruby != null) CloseGroup();
+            map[map.Count - 1] += pending;
             return new RubyTextMetrics(expandedText.ToString(), map);
-        }
-
-        private static int VisibleCount(string text)
-        {
-            int count = 0;
-            for (int i = 0; i < text.Length; i++)
-            {
-                Match tag = RichTag.Match(text, i);
-                if (tag.Success) i += tag.Length - 1;
-                else count++;
-            }
-            return count;
         }
     }
 }

@@ -1,1 +1,0 @@
-namespace NovelGame { public class FinalYesNoConfirmController : UnityEngine.MonoBehaviour {} }
