@@ -447,6 +447,10 @@ namespace NovelGame
             // loopCrossfadeDuration 0.5 gives 59.5.
             float crossfadeStartTime = clipLength - crossfadeDuration;
 
+            // Every caller starts the source only after setting this loop up, so the first check
+            // waits one frame for the source to be playing.
+            yield return null;
+
             // Keeps monitoring while paused, because a paused source reports isPlaying false and
             // the loop would otherwise end on pause.
             while (_loopPrimarySource != null && (_loopPrimarySource.isPlaying || _isPaused))

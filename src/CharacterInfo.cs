@@ -434,14 +434,12 @@ namespace NovelGame
         }
 
         /// <summary>
-        /// Keeps the caller's list by reference. The log line reads index 3 and throws if fewer
-        /// than four characters are loaded.
+        /// Keeps the caller's list by reference.
         /// </summary>
         public void LoadData(List<CharacterData> CharactersData)
         {
             _characterDatabase = CharactersData;
             PublishCurrentCharacterData();
-            Debug.Log("Sakoto's Scale(Loading):" + _characterDatabase[3].CurrentScale);
         }
 
         public void LoadData(CurrentSessionStore.CharacterStateRequest request)

@@ -622,7 +622,8 @@ public void CloseMenu()
         /// <summary>
         /// Reuses an adapter already under this object, including inactive ones. Otherwise it
         /// creates one on an inactive child, so no Unity callbacks run on it before ConfigureYesNo
-        /// gives it the prefab and overlay root.
+        /// gives it the prefab and overlay root; it is activated after that, because its Yes
+        /// handler starts a coroutine on it.
         /// </summary>
         private void EnsureTitleConfirmationAdapter()
         {
@@ -639,6 +640,7 @@ public void CloseMenu()
 
             // Yes/No ウィンドウのプレハブと表示先をアダプターに渡す
             _titleConfirmationAdapter.ConfigureYesNo(_titleConfirmYesNoPrefab, _overlayRoot);
+            _titleConfirmationAdapter.gameObject.SetActive(true);
         }
 
         /// <summary>

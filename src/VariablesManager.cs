@@ -388,8 +388,9 @@ namespace NovelGame
             }
 
             // The capture group makes Regex.Split keep the keywords and brackets as parts of their
-            // own. Text between them must then be a complete comparison.
-            string pattern = @"(\bNOT\b|\bAND\b|\bOR\b|\(|\)|\btrue\b|\bfalse\b)";
+            // own. Text between them must then be a complete comparison. A true or false next to a
+            // comparison operator is an operand of that comparison and stays in its piece.
+            string pattern = @"(\bNOT\b|\bAND\b|\bOR\b|\(|\)|(?<![=!<>]\s*)\b(?:true|false)\b(?!\s*[=!<>]))";
             string[] parts = Regex.Split(expression, pattern, RegexOptions.IgnoreCase);
 
             string result = "";
@@ -452,6 +453,12 @@ namespace NovelGame
             if (double.TryParse(rightOperand, out double rightNum))
             {
                 rightValue = rightNum;
+            }
+            // Booleans compare by value, so a bool variable substituted as "True" equals "true".
+            if (bool.TryParse(leftOperand, out bool leftBool) && bool.TryParse(rightOperand, out bool rightBool))
+            {
+                leftValue = leftBool;
+                rightValue = rightBool;
             }
 
             // 演算子に基づいて比較
