@@ -44,6 +44,7 @@ namespace NovelGame.Player
         /// <summary>Resources that the code loads by path.</summary>
         public void RegisterResources()
         {
+            MainScene.RegisterResources(this);
         }
 
         static Sprite LoadSprite(string file)

@@ -88,18 +88,20 @@ namespace NovelGame.Player
             return string.Join(Environment.NewLine, gone.Concat(come));
         }
 
-        /// <summary>The topmost active object with that name, or whose path ends with that path.</summary>
+        /// <summary>The topmost active object with that name, or whose path ends with that path; failing that,
+        /// the topmost one that shows that text (a player clicks what they read).</summary>
         public static GameObject Find(string nameOrPath)
         {
             string path = "/" + nameOrPath.Trim('/');
-            GameObject found = null;
+            GameObject found = null, byText = null;
             foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects().Concat(PersistentRoots()))
                 foreach (var t in root.GetComponentsInChildren<Transform>())
                 {
                     string full = PathOf(t);
                     if (t.gameObject.name == nameOrPath || full == path || full.EndsWith(path)) found = t.gameObject;
+                    if (t.GetComponent<TMPro.TMP_Text>() is TMPro.TMP_Text text && text.text == nameOrPath) byText = t.gameObject;
                 }
-            return found;
+            return found ?? byText;
         }
 
         static IEnumerable<GameObject> PersistentRoots()

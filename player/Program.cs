@@ -10,7 +10,6 @@ namespace NovelGame.Player
         public static int Main(string[] args)
         {
             string assets = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "Assets");
-            if (args.Length == 0 && !Directory.Exists(assets)) assets = Path.Combine("player", "Assets");
             string saves = args.Length > 1 ? args[1]
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NovelGame");
             var host = GameHost.Start(assets, saves);

@@ -94,7 +94,9 @@ namespace TMPro
             for (int i = 0; i < glyphs.Count && i < m_maxVisibleCharacters; i++)
                 sb.Append(glyphs[i].c == '\n' ? " / " : glyphs[i].c.ToString());
             string shown = sb.ToString().Trim();
-            return shown.Length > 0 ? "\"" + shown + "\"" : null;
+            string style = (m_fontStyle & FontStyles.Bold) != 0 ? " bold" : "";
+            if ((m_fontStyle & FontStyles.Underline) != 0) style += " underline";
+            return shown.Length > 0 ? "\"" + shown + "\"" + ScreenText.Tint(color) + style : null;
         }
 
         // ---- layout: ASCII characters are half a font size wide, others a full one; a line is 1.2 font sizes tall ----

@@ -548,6 +548,31 @@ namespace UnityEngine
             return t.IsSerializable;
         }
 
+        /// <summary>Unity's serializer holds no nulls but object references: a new component's null strings,
+        /// arrays, lists and serializable classes become empty ones.</summary>
+        internal static void FillNulls(object target, int depth = 0)
+        {
+            if (depth > 10) return;
+            foreach (var fi in SerializedFields(target.GetType()))
+            {
+                var t = fi.FieldType;
+                if (typeof(Object).IsAssignableFrom(t) || t.IsValueType) continue;
+                object v = fi.GetValue(target);
+                if (v == null)
+                {
+                    v = t == typeof(string) ? "" : t.IsArray ? Array.CreateInstance(t.GetElementType(), 0) : New(t);
+                    fi.SetValue(target, v);
+                }
+                if (!(v is string) && !(v is IEnumerable)) FillNulls(v, depth + 1);
+            }
+        }
+
+        static object New(Type t)
+        {
+            try { return Activator.CreateInstance(t, true); }
+            catch (MissingMethodException) { return System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t); }
+        }
+
         internal static void CopyFields(object from, object to, Func<Object, Object> remap, int depth = 0)
         {
             foreach (var fi in SerializedFields(from.GetType()))
@@ -580,9 +605,7 @@ namespace UnityEngine
                     if (!fi.FieldType.IsValueType) fi.SetValue(boxed, CloneValue(fi.GetValue(v), remap, depth + 1));
                 return boxed;
             }
-            object fresh;
-            try { fresh = Activator.CreateInstance(t, true); }
-            catch (MissingMethodException) { fresh = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t); }
+            object fresh = New(t);
             CopyFields(v, fresh, remap, depth + 1);
             return fresh;
         }

@@ -61,6 +61,7 @@ namespace UnityEngine
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
                 if (req.m_Type0 != null && GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
+            Serialization.FillNulls(c);
             c._gameObject = this;
             _components.Add(c);
             c.OnAddedByEngine();

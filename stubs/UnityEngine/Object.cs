@@ -79,6 +79,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Serialization.FillNulls(so);
             so.name = "";
             Engine.InvokeMessage(so, "Awake");
             Engine.InvokeMessage(so, "OnEnable");

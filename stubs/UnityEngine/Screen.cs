@@ -15,7 +15,7 @@ namespace UnityEngine
     internal static class ScreenText
     {
         static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
-        static string Tint(Color c)
+        internal static string Tint(Color c)
         {
             string rgb = c.r == 1f && c.g == 1f && c.b == 1f ? "" : " #" + ColorUtility.ToHtmlStringRGB(c);
             return rgb + (c.a < 1f ? " alpha " + F(c.a) : "");
@@ -42,27 +42,47 @@ namespace UnityEngine
         public static List<string> Capture()
         {
             var lines = new List<string>();
+            var screen = new Rect(float.MinValue / 2, float.MinValue / 2, float.MaxValue, float.MaxValue);
             foreach (var root in Engine.SceneRoots())
-                Walk(root, root.name, 1f, lines);
+                Walk(root, root.name, 1f, screen, lines);
             return lines;
         }
 
-        static void Walk(GameObject go, string path, float groupAlpha, List<string> lines)
+        static Rect WorldRect(RectTransform rt)
+        {
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            float x0 = c.Min(p => p.x), y0 = c.Min(p => p.y);
+            return new Rect(x0, y0, c.Max(p => p.x) - x0, c.Max(p => p.y) - y0);
+        }
+
+        static bool Overlaps(Rect a, Rect b) => a.xMin < b.xMax && b.xMin < a.xMax && a.yMin < b.yMax && b.yMin < a.yMax;
+
+        static void Walk(GameObject go, string path, float groupAlpha, Rect clip, List<string> lines)
         {
             if (go._destroyed || !go.activeSelf) return;
             foreach (var g in go.GetComponents<CanvasGroup>()) if (g.enabled) groupAlpha *= g.alpha;
             if (groupAlpha <= 0f) return;
+            var rt = go.transform as RectTransform;
+            bool inside = rt == null || Overlaps(WorldRect(rt), clip);
             foreach (var c in go._components)
             {
-                if (c._destroyed || c is Behaviour b && !b.enabled || !(c is IScreenDescribable d)) continue;
+                if (!inside || c._destroyed || c is Behaviour b && !b.enabled || !(c is IScreenDescribable d)) continue;
                 string text = d.DescribeOnScreen();
                 if (string.IsNullOrEmpty(text)) continue;
                 string faded = groupAlpha < 1f ? $" (faded {groupAlpha.ToString("0.##", CultureInfo.InvariantCulture)})" : "";
                 string geometry = c is AudioSource ? "" : ScreenText.Geometry(go.transform);
                 lines.Add($"{path}: {text}{geometry}{faded}");
             }
+            // A mask shows its children only inside its own rect.
+            if (rt != null && go._components.Any(c => (c is UI.RectMask2D || c is UI.Mask) && ((Behaviour)c).enabled))
+            {
+                Rect r = WorldRect(rt);
+                float x0 = System.Math.Max(r.xMin, clip.xMin), y0 = System.Math.Max(r.yMin, clip.yMin);
+                clip = new Rect(x0, y0, System.Math.Min(r.xMax, clip.xMax) - x0, System.Math.Min(r.yMax, clip.yMax) - y0);
+            }
             foreach (var child in go.transform._children.ToArray())
-                Walk(child.gameObject, path + "/" + child.gameObject.name, groupAlpha, lines);
+                Walk(child.gameObject, path + "/" + child.gameObject.name, groupAlpha, clip, lines);
         }
     }
 }
