@@ -236,7 +236,9 @@ namespace NovelGame.Player
                 float y = 300;
                 foreach (var (slider, label) in new[] { ("bgmSlider", "bgmVolumeText"), ("seSlider", "seVolumeText"), ("textSpeedSlider", "textSpeedText"), ("autoDisplaySlider", "autoDisplayText") })
                 {
-                    Ui.Rect(slider, rt, V(0, y), V(600, 40)).gameObject.AddComponent<Slider>();
+                    var sliderRect = Ui.Rect(slider, rt, V(0, y), V(600, 40));
+                    sliderRect.gameObject.AddComponent<Slider>();
+                    Fill(Ui.Image("Background", sliderRect, S("OptionBarBackground"), Zero, Zero));
                     Ui.Text(label, rt, "", V(400, y), V(150, 40), 28);
                     y -= 100;
                 }

@@ -45,12 +45,13 @@ namespace NovelGame.Player
             Content.Set(switcher, "quitConfirmationViewPrefab", QuitConfirmationPrefab());
         }
 
-        /// <summary>Every BGM clip of the assets, under its file name.</summary>
+        /// <summary>Every BGM clip of the assets, under its file name; "seamless_loop" loops from 1 s on with the
+        /// entry's crossfade, as its inspector would set it.</summary>
         internal static BGMCatalogSO BgmCatalog(Content content)
         {
             var catalog = ScriptableObject.CreateInstance<BGMCatalogSO>();
             catalog.name = "BGMCatalog";
-            Content.Set(catalog, "_entries", content.Bgm.Select(p => new BGMCatalogSO.Entry { clipName = p.Key, audioClip = p.Value }).ToList());
+            Content.Set(catalog, "_entries", content.Bgm.Select(p => new BGMCatalogSO.Entry { clipName = p.Key, audioClip = p.Value, loopStartTime = p.Key == "seamless_loop" ? 1f : 0f }).ToList());
             return catalog;
         }
 

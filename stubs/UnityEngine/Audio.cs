@@ -50,7 +50,9 @@ namespace UnityEngine
         public void Play()
         {
             if (m_Clip == null) return;
-            _playing = true; _paused = false; _time = 0f;
+            // A stopped source starts where `time` was set; a playing or paused one starts over.
+            if (_playing) _time = 0f;
+            _playing = true; _paused = false;
             Track();
         }
         public void Stop() { _playing = false; _paused = false; _time = 0f; _oneShots.Clear(); }

@@ -157,7 +157,12 @@ namespace UnityEngine.InputSystem
         static SimulatedInput()
         {
             Engine.InputPhase += Step;
-            Engine.ResetPhase += () => { _queue.Clear(); _heldKeys.Clear(); _mouseHeld = false; InputAction.Enabled.Clear(); };
+            Engine.ResetPhase += () =>
+            {
+                _queue.Clear(); _heldKeys.Clear(); _mouseHeld = false; InputAction.Enabled.Clear();
+                // A new run starts with every key and button up, also when the last one quit while one was held.
+                foreach (var b in Keyboard.current.keys.Values.Concat(new[] { Mouse.current.leftButton, Touchscreen.current.primaryTouch.press })) { b.Set(false); b.EndFrame(); }
+            };
         }
 
         public static bool Idle => _queue.Count == 0 && _heldKeys.Count == 0 && !_mouseHeld;
