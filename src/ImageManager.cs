@@ -867,6 +867,9 @@ namespace NovelGame
 
             _imagePrefab = _imagePrefab_chara;
             EnsureLegacyReferences();
+            // As for a move, clicks wait until ImageAction advances the line, which restores the mode.
+            _gameUpdateManager.TurnOnWaitMode();
+            _imageAction.RestorePreviousModeOnNextAdvance();
             // The mark is built from the character prefab regardless of the last picture that was
             // put.
             StartCoroutine(_imageAction.ShowMark(characterToAttachMark, characterName, iconInfo.IconSprites, _imagePrefab, iconName, waitPercentage));

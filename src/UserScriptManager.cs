@@ -2545,6 +2545,7 @@ namespace NovelGame
 
                 _activeProgressBarController.SetInitialProgress(initial);
                 VariablesManager.SetVariable("progressbar", "=", "true", "bool");
+                CurrentSessionStore.Instance.SetProgressBarState(true, initial);
             }
             else
             {
@@ -2601,6 +2602,7 @@ namespace NovelGame
 
             if (_activeProgressBarController != null)
             {
+                CurrentSessionStore.Instance.SetProgressBarState(true, progressBarValue);
                 GameUpdateManager.TurnOnWaitMode();
                 _activeProgressBarController.UpdateProgress(progressBarValue, () =>
                 {

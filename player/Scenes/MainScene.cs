@@ -22,6 +22,7 @@ namespace NovelGame.Player
         {
             Func<string, Sprite> S = content.Sprite;
             new GameObject("EventSystem", typeof(EventSystem));
+            new GameObject("Main Camera", typeof(Camera)).tag = "MainCamera";
             // The sound managers, for entering this scene directly; coming from the title, the persistent ones win.
             Content.Set(new GameObject("BGMManager").AddComponent<BGMManager>(), "_bgmCatalog", TitleScene.BgmCatalog(content));
             Content.Set(new GameObject("SEManager").AddComponent<SEManager>(), "_seCatalog", TitleScene.SeCatalog(content));
@@ -99,7 +100,11 @@ namespace NovelGame.Player
                     new ImageManager.IconInfo(IconType.Question, new List<Sprite> { S("icon_question") }, ""),
                 }, "SEEXCLAIM", "", "SEQUESTION", "");
             Set(action, "_userScriptManager", usm, "_characterInfo", chara, "_gameManager", gm,
-                "JumpMoveArray", new int[0], "DoubleJumpMoveArray", new int[0], "ShakeMoveArray", new int[0]);
+                "JumpMoveArray", new int[0], "DoubleJumpMoveArray", new int[0], "ShakeMoveArray", new int[0],
+                "scaleInFadeOutAnimationSettings", new[] { IconType.Exclaim, IconType.Question }.Select(t => new ScaleInFadeOutAnimationSettings
+                {
+                    IconType = t, bigScale = 0.15f, normalScale = 0.1f, bigScaleDuration = 0.1f, normalScaleDuration = 0.1f, holdDuration = 0.6f, fadeOutDuration = 0.2f,
+                }).ToList());
             Set(texts, "textPrefab", Ui.Prefab("Text", V(1200, 100), rt =>
                 {
                     rt.gameObject.AddComponent<TextMeshProUGUI>();
@@ -127,7 +132,7 @@ namespace NovelGame.Player
                 "detailedMenuDisplay", detailedMenuRoot, "detailedMenuPrebab", DetailedMenuPrefab(content, S));
         }
 
-        /// <summary>The cut-in catalog at Resources/CutinSpriteCatalog: the banner prefab and the cut_* sprites.</summary>
+        /// <summary>The cut-in catalog at Resources/CutinSpriteCatalog: the banner prefab and the cut_* sprites; and the layer shader.</summary>
         public static void RegisterResources(Content content)
         {
             var catalog = ScriptableObject.CreateInstance<CutinSpriteCatalog>();
@@ -147,6 +152,8 @@ namespace NovelGame.Player
                 entries.Add(entry);
             }
             Engine.RegisterResource("CutinSpriteCatalog", catalog);
+            // The project's layer shader that DistortLayerEffect finds by name.
+            Shader.Register("UI/LayerDistortion");
         }
 
         // ---- prefabs ----

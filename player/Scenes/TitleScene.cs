@@ -14,10 +14,14 @@ namespace NovelGame.Player
         {
             var canvas = Ui.Canvas("Canvas");
             new GameObject("EventSystem", typeof(EventSystem));
+            new GameObject("Main Camera", typeof(Camera)).tag = "MainCamera";
 
             var optionDefaults = ScriptableObject.CreateInstance<OptionDefaultsSO>();
             optionDefaults.name = "OptionDefaults";
-            Content.Set(new GameObject("SaveFileManager").AddComponent<SaveFileManager>(), "_optionDefaults", optionDefaults);
+            var saveFileManager = new GameObject("SaveFileManager").AddComponent<SaveFileManager>();
+            Content.Set(saveFileManager, "_optionDefaults", optionDefaults);
+            // The click particle (a star burst) that its ClickParticleSpawner puts where the mouse presses.
+            Content.Set(saveFileManager, "particlePrefab", Engine.CreatePrefab("star", go => go.AddComponent<ParticleSystem>()));
             Content.Set(new GameObject("BGMManager").AddComponent<BGMManager>(), "_bgmCatalog", BgmCatalog(content));
             Content.Set(new GameObject("SEManager").AddComponent<SEManager>(), "_seCatalog", SeCatalog(content));
             new GameObject("UserSteamManager").AddComponent<UserSteamManager>();

@@ -40,7 +40,8 @@ namespace UnityEngine.UI
         {
             if (m_Color.a <= 0f || (m_Type == Type.Filled && m_FillAmount <= 0f)) return null;
             string fill = m_Type == Type.Filled ? $" fill {m_FillAmount:0.00}" : "";
-            return (m_Sprite != null ? ScreenText.Sprite(m_Sprite, m_Color) : ScreenText.Block(m_Color)) + fill;
+            string material = m_Material != null ? " material " + m_Material.name : "";
+            return (m_Sprite != null ? ScreenText.Sprite(m_Sprite, m_Color) : ScreenText.Block(m_Color)) + fill + material;
         }
     }
 

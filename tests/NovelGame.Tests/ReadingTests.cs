@@ -8,6 +8,7 @@ namespace NovelGame.Tests
     public class ReadingTests
     {
         static string Shown(TestGame game) => game.Lines("MessageWindow/MainText:").Single();
+        static string Sounds(TestGame game) => string.Join("\n", game.Lines("SEManager:"));
 
         [Fact]
         public void TextLinesTypeOutWithSpeakerMarkupAndVoiceThenClickCompletesAndAdvances()
@@ -23,14 +24,14 @@ namespace NovelGame.Tests
             Assert.Equal("Alice<size=50%>(ありす)</size>", GameHost.Find("NameText").GetComponent<TMP_Text>().text);
             Assert.StartsWith("Canvas/MessageWindow/MainText: \"Hello / there", Shown(game));
             Assert.DoesNotContain("END", Shown(game));
-            Assert.Contains("♪ A_Char_springin", game.Lines("SEManager:").Single());
-            Assert.DoesNotContain("A_Typewriter", game.Lines("SEManager:").Single());
+            Assert.Contains("♪ A_Char_springin", Sounds(game));
+            Assert.DoesNotContain("A_Typewriter", Sounds(game));
             string text = GameHost.Find("MainText").GetComponent<TMP_Text>().text;
             Assert.Contains("<color=red>Hello</color>\nthere", text);
             Assert.Matches("<color=#[0-9A-F]{6}>friend</color>", text);
             Assert.Contains("<size=90> large</size>", text);
 
-            game.Do("key enter");
+            game.Do("click NovelButton");
             Assert.Contains("See 漢字(ルビ) and 仮名(かな) in  large letters", Shown(game));
             Assert.EndsWith("good while. END\" at (0, -20)", Shown(game));
 
@@ -38,7 +39,7 @@ namespace NovelGame.Tests
             Assert.Empty(game.Lines("NameText"));
             Assert.StartsWith("Canvas/MessageWindow/MainText: \"Narration", Shown(game));
             Assert.Single(game.Lines("♪ knock (once)"));
-            Assert.Contains("♪ A_Typewriter", game.Lines("SEManager:").Single());
+            Assert.Contains("♪ A_Typewriter", Sounds(game));
 
             game.Do("key enter", "key enter");
             Assert.Single(game.Lines("NameText: \"？？？\""));

@@ -41,6 +41,8 @@ namespace NovelGame.Tests
         public TestGame Restart()
         {
             Debug.Output = _log;
+            // A new process would start with an empty session store; this one lives as long as the test process.
+            CurrentSessionStore.Instance.ResetForNewGame();
             Host = GameHost.Start(AssetsDir, SaveDir);
             return this;
         }
