@@ -11,7 +11,7 @@ namespace NovelGame.Tests
         /// <summary>The text of the message window now.</summary>
         static string Shown(TestGame game) => game.Lines("MainText:").Select(l => l.Split('"')[1]).SingleOrDefault();
 
-        /// <summary>The saved state is on screen: the line, the pictures, the backlog; then the return stack (two
+        /// <summary>The saved state is on screen: the line, the pictures, the progress bar, the backlog; then the return stack (two
         /// files deep) leads back through the sub file to the main one, where the variable shows in "Score is 15.".</summary>
         static void AssertSlotOneBack(TestGame game)
         {
@@ -19,6 +19,7 @@ namespace NovelGame.Tests
             Assert.Equal("Inside the deep file.", Shown(game));
             Assert.Single(game.Lines("Background/background: [bg_room]"));
             Assert.Single(game.Lines("Chara/alice: [alice_body_default_default] at (-400, 0)"));
+            Assert.Single(game.Lines("ProgressBar_Instance/PercentText: \"30%\""));
             game.Do("click LogButton(Clone)");
             Assert.Equal(new[] { "Line one in the room.", "Pick one.", "You picked 2.", "Inside the deep file." },
                 game.Lines("BacklogRow(Clone)/Sentence:").Select(l => l.Split('"')[1]));
@@ -35,6 +36,8 @@ namespace NovelGame.Tests
                 ("main", string.Join("\n",
                     "com,,chapter,Prologue",
                     "com,,putbg,bg_room",
+                    "com,,startprogressbar,",
+                    "com,,updateprogressbar,30",
                     ",,,Line one in the room.",
                     "com,,setchara,alice",
                     "com,,charaimage,alice,x=-400",
