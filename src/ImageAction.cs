@@ -259,8 +259,8 @@ namespace NovelGame
                 () => 0f,
                 value =>
                 {
-                    // OutQuad is applied here on top of the tween's own default ease (OutQuad too),
-                    // so the path from initialPosition.x to targetX slows down twice as sharply.
+                    // Easing is applied to the linear 0..1 tween value here, so OutQuad shapes the
+                    // path from initialPosition.x to targetX.
                     float easedT = DOVirtual.EasedValue(0f, 1f, value, Ease.OutQuad);
                     currentX = Mathf.Lerp(initialPosition.x, targetX, easedT);
                     rectTransform.anchoredPosition =
@@ -291,8 +291,8 @@ namespace NovelGame
 
             float initialX = initialPosition.x;
 
-            // The tween runs its value linearly from the getter's 0 to duration, so elapsedT is the
-            // elapsed time. The final position is set explicitly after the tween finishes.
+            // The tween runs its value from duration to duration, so elapsedT does not move from
+            // zero. The final position is set explicitly after the tween finishes.
             Tween tween = DOTween.To(
                 () => 0f,
                 elapsedT =>

@@ -281,8 +281,10 @@ namespace NovelGame.Player
                 rt.gameObject.AddComponent<Image>().sprite = S("yesno_window");
                 rt.gameObject.AddComponent<CanvasGroup>();
                 rt.gameObject.AddComponent<YesNoOverlayWindow>();
-                Ui.Text("Title", rt, "", V(0, 180), V(800, 60));
-                Ui.Text("Body", rt, "", V(0, 60), V(800, 120), 28);
+                // The prefab carries the question itself: its first Open returns early because the new
+                // instance is already active (TitleConfirmationWindowAdapter configures it before opening).
+                Ui.Text("Title", rt, "確認", V(0, 180), V(800, 60));
+                Ui.Text("Body", rt, "タイトル画面に戻りますか？", V(0, 60), V(800, 120), 28);
                 Ui.Text("Text", Btn("YesButton", rt, S("button"), V(-150, -150), V(200, 80)).transform, "Yes", Zero, V(200, 80));
                 Ui.Text("Text", Btn("NoButton", rt, S("button"), V(150, -150), V(200, 80)).transform, "No", Zero, V(200, 80));
                 Btn("CloseButton", rt, S("button_close"), V(410, 210), V(60, 60));
