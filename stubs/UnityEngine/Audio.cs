@@ -113,9 +113,6 @@ namespace UnityEngine.Audio
         readonly Dictionary<string, float> _parameters = new Dictionary<string, float>();
         readonly List<AudioMixerGroup> _groups = new List<AudioMixerGroup>();
 
-        /// <summary>Exposes a parameter or adds a group path, as the mixer asset would hold them.</summary>
-        public void Expose(string parameter, float value) => _parameters[parameter] = value;
-        public void AddGroup(string path) => _groups.Add(new AudioMixerGroup { name = path });
 
         public bool SetFloat(string name, float value)
         {

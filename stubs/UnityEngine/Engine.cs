@@ -18,7 +18,6 @@ namespace UnityEngine
         internal sealed class SceneData
         {
             public string name; public int handle; public readonly List<GameObject> roots = new List<GameObject>();
-            public bool loaded = true;
         }
 
         static int _sceneHandles;
@@ -213,12 +212,10 @@ namespace UnityEngine
         {
             if (!_sceneBuilders.TryGetValue(name, out var build)) throw new InvalidOperationException($"no builder for scene {name}");
             foreach (var root in _active.roots.ToArray()) DestroyNow(root);
-            _active.loaded = false;
             _active = new SceneData { name = name, handle = ++_sceneHandles };
             BeginDefer();
             try { build(); }
             finally { EndDefer(); }
-            SceneManager.RaiseSceneLoaded(new Scene(_active));
         }
 
         // ---- lifecycle ----
@@ -639,27 +636,6 @@ namespace UnityEngine
         public void Reset() { }
     }
 
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float _until;
-        public WaitForSecondsRealtime(float time) { _until = Time.unscaledTime + time; }
-        public override bool keepWaiting => Time.unscaledTime < _until - 1e-5f;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
-    }
-
     public static class Time
     {
         static float _timeScale = 1f;
@@ -667,7 +643,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; private set; }
         public static float timeScale { get => _timeScale; set => _timeScale = Math.Max(0f, value); }
 
@@ -692,12 +667,10 @@ namespace UnityEngine
         public static string persistentDataPath { get; set; } = "";
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static event Action<string, string, LogType> logMessageReceived;
         public static void Quit() => Engine.QuitRequested = true;
-        internal static void RaiseLog(string message, string stackTrace, LogType type) => logMessageReceived?.Invoke(message, stackTrace, type);
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    internal enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -708,7 +681,7 @@ namespace UnityEngine
         {
             string text = message?.ToString() ?? "Null";
             Output?.WriteLine(type == LogType.Log ? "[log] " + text : $"[{type.ToString().ToLowerInvariant()}] {text}");
-            Application.RaiseLog(text, trace, type);
+            if (!string.IsNullOrEmpty(trace)) Output?.WriteLine(trace);
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
@@ -729,24 +702,19 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
-
     public struct Scene
     {
         readonly Engine.SceneData _data;
         internal Scene(Engine.SceneData data) { _data = data; }
         public string name => _data?.name;
         public int handle => _data?.handle ?? 0;
-        public bool isLoaded => _data != null && _data.loaded;
         public bool IsValid() => _data != null;
         public GameObject[] GetRootGameObjects() => _data?.roots.ToArray() ?? Array.Empty<GameObject>();
     }
 
     public static class SceneManager
     {
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static void LoadScene(string sceneName) => Engine.LoadScene(sceneName);
         public static Scene GetActiveScene() => new Scene(Engine.ActiveScene);
-        internal static void RaiseSceneLoaded(Scene s) => sceneLoaded?.Invoke(s, LoadSceneMode.Single);
     }
 }

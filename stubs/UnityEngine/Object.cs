@@ -41,11 +41,6 @@ namespace UnityEngine
             if (obj == null) return;
             Engine.QueueDestroy(obj, t);
         }
-        public static void DestroyImmediate(Object obj)
-        {
-            if (obj == null) return;
-            Engine.DestroyNow(obj);
-        }
         public static void DontDestroyOnLoad(Object target) => Engine.MarkPersistent(target);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false);

@@ -91,23 +91,19 @@ namespace UnityEngine.UI
         [Serializable] public class SliderEvent : UnityEvent<float> { }
         [SerializeField] float m_MinValue;
         [SerializeField] float m_MaxValue = 1f;
-        [SerializeField] bool m_WholeNumbers;
         [SerializeField] protected float m_Value;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
-        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
-        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public virtual float value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-
-        void Set(float input, bool notify)
+        public virtual float value
         {
-            float v = Mathf.Clamp(input, m_MinValue, m_MaxValue);
-            if (m_WholeNumbers) v = Mathf.Round(v);
-            if (m_Value == v) return;
-            m_Value = v;
-            if (notify) m_OnValueChanged.Invoke(v);
+            get => m_Value;
+            set
+            {
+                float v = Mathf.Clamp(value, m_MinValue, m_MaxValue);
+                if (m_Value == v) return;
+                m_Value = v;
+                m_OnValueChanged.Invoke(v);
+            }
         }
 
         void FromPointer(PointerEventData d)
