@@ -86,11 +86,9 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Slider : Selectable, IPointerDownHandler, IDragHandler
+    public class Slider : Selectable, IPointerDownHandler
     {
         [Serializable] public class SliderEvent : UnityEvent<float> { }
-        [SerializeField] float m_MinValue;
-        [SerializeField] float m_MaxValue = 1f;
         [SerializeField] protected float m_Value;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
@@ -99,22 +97,20 @@ namespace UnityEngine.UI
             get => m_Value;
             set
             {
-                float v = Mathf.Clamp(value, m_MinValue, m_MaxValue);
+                float v = Mathf.Clamp01(value);
                 if (m_Value == v) return;
                 m_Value = v;
                 m_OnValueChanged.Invoke(v);
             }
         }
 
-        void FromPointer(PointerEventData d)
+        /// <summary>A press on the slider takes the value under the pointer, left to right.</summary>
+        public virtual void OnPointerDown(PointerEventData eventData)
         {
             if (!IsInteractable() || !(transform is RectTransform rt)) return;
             Rect r = rt.rect;
-            float t = r.width > 0f ? Mathf.Clamp01((((Vector2)rt.InverseTransformPoint(d.position)).x - r.x) / r.width) : 0.5f;
-            value = Mathf.Lerp(m_MinValue, m_MaxValue, t);
+            value = r.width > 0f ? (((Vector2)rt.InverseTransformPoint(eventData.position)).x - r.x) / r.width : 0.5f;
         }
-        public virtual void OnPointerDown(PointerEventData eventData) => FromPointer(eventData);
-        public virtual void OnDrag(PointerEventData eventData) => FromPointer(eventData);
     }
 
     public class InputField : Selectable
