@@ -17,12 +17,11 @@ namespace UnityEngine
 
         internal sealed class SceneData
         {
-            public string name; public int handle; public readonly List<GameObject> roots = new List<GameObject>();
+            public string name; public readonly List<GameObject> roots = new List<GameObject>();
         }
 
-        static int _sceneHandles;
-        static SceneData _active = new SceneData { name = "", handle = ++_sceneHandles };
-        static SceneData _persistent = new SceneData { name = "DontDestroyOnLoad", handle = -1 };
+        static SceneData _active = new SceneData { name = "" };
+        static SceneData _persistent = new SceneData { name = "DontDestroyOnLoad" };
         static readonly List<MonoBehaviour> _behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> _coroutines = new List<Coroutine>();
         static readonly List<Object> _endOfFrameDestroys = new List<Object>();
@@ -36,7 +35,7 @@ namespace UnityEngine
         static Assembly[] _gameAssemblies = Array.Empty<Assembly>();
 
         /// <summary>Hooks of the other stand-ins, run each frame: input first, tweens after the coroutines.</summary>
-        internal static event Action InputPhase, TweenPhase, AudioPhase, RenderPhase;
+        internal static event Action InputPhase, TweenPhase, AudioPhase;
         internal static event Action ResetPhase;
 
         public static bool QuitRequested { get; internal set; }
@@ -104,7 +103,6 @@ namespace UnityEngine
                 if (mb._started && mb.isActiveAndEnabled && !mb._destroyed) Call(mb, "LateUpdate");
             AudioPhase?.Invoke();
             StepCoroutines(true);
-            RenderPhase?.Invoke();
             foreach (var (obj, time) in _timedDestroys.ToArray())
                 if (Time.time >= time) { _timedDestroys.Remove((obj, time)); _endOfFrameDestroys.Add(obj); }
             var destroys = _endOfFrameDestroys.ToArray();
@@ -212,7 +210,7 @@ namespace UnityEngine
         {
             if (!_sceneBuilders.TryGetValue(name, out var build)) throw new InvalidOperationException($"no builder for scene {name}");
             foreach (var root in _active.roots.ToArray()) DestroyNow(root);
-            _active = new SceneData { name = name, handle = ++_sceneHandles };
+            _active = new SceneData { name = name };
             BeginDefer();
             try { build(); }
             finally { EndDefer(); }
@@ -707,7 +705,6 @@ namespace UnityEngine.SceneManagement
         readonly Engine.SceneData _data;
         internal Scene(Engine.SceneData data) { _data = data; }
         public string name => _data?.name;
-        public int handle => _data?.handle ?? 0;
         public bool IsValid() => _data != null;
         public GameObject[] GetRootGameObjects() => _data?.roots.ToArray() ?? Array.Empty<GameObject>();
     }
