@@ -91,7 +91,12 @@ namespace UnityEngine.EventSystems
         {
             if (go == null) return;
             foreach (var h in go.GetComponents<T>())
-                if (!(h is Behaviour b) || b.isActiveAndEnabled) call(h, data);
+                if (!(h is Behaviour b) || b.isActiveAndEnabled)
+                {
+                    // Unity's event system logs a handler's exception and goes on with the frame.
+                    try { call(h, data); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
         }
 
         static IEnumerable<GameObject> Chain(GameObject go)
