@@ -93,7 +93,7 @@ namespace NovelGame
             _onFinished = onFinished;
             _isScrolling = true;
 
-            SetupSkipButton();
+            SetupSkipButton(isSkippable);
 
             // Forces a layout pass so preferredHeight and the mask rect are current before the
             // coroutine reads them in its first step.
@@ -128,7 +128,7 @@ namespace NovelGame
             _onFinished = onFinished;
             _csvSkipRequested = false;
 
-            SetupSkipButton();
+            SetupSkipButton(isSkippable);
 
             if (_creditsText != null)
             {
@@ -740,16 +740,20 @@ namespace NovelGame
             return false;
         }
 
-        private void SetupSkipButton()
+        private void SetupSkipButton(bool isSkippable)
         {
             if (_skipButton == null)
             {
                 return;
             }
 
+            // Only a skippable roll offers the skip button; an unskippable one runs to its end.
             _skipButton.onClick.RemoveListener(OnSkipButtonClicked);
-            _skipButton.onClick.AddListener(OnSkipButtonClicked);
-            _skipButton.gameObject.SetActive(true);
+            if (isSkippable)
+            {
+                _skipButton.onClick.AddListener(OnSkipButtonClicked);
+            }
+            _skipButton.gameObject.SetActive(isSkippable);
         }
 
         private void OnSkipButtonClicked()

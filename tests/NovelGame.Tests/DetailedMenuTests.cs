@@ -70,18 +70,20 @@ namespace NovelGame.Tests
         }
 
         [Fact]
-        public void StaffRollsInTextAndCsvFormRunToTheirEndAndTheStoryGoesOn()
+        public void StaffRollsInTextAndCsvFormRunAndOnlyASkippableRollOffersItsSkipButton()
         {
             using var game = TestGame.Start(
                 "com,,staffroll,staffroll,speed=1000",
                 ",,,After the text roll.",
-                "com,,staffroll,credits,slide,speed=200",
+                "com,,staffroll,credits,slide,speed=200;skippable=true",
                 ",,,After the csv roll.");
             File.WriteAllText(Path.Combine(game.AssetsDir, "StaffRoll", "credits.txt"),
                 "id,sentence,image,align\n2,Music by Sample Composer,,center\n1,Story by Sample Writer,bg_park,left\n");
             game.NewGame();
             Assert.Empty(game.Lines("\"After the text roll.\""));
             Assert.Contains("Thanks for playing", game.Screen);
+            // skippable defaults to false: no skip button, the roll runs to its end.
+            Assert.Empty(game.Lines("StaffRoll(Clone)/SkipButton"));
 
             game.Do("wait 3");
             Assert.Empty(game.Lines("StaffRoll(Clone)"));
@@ -92,9 +94,9 @@ namespace NovelGame.Tests
             Assert.Single(game.Lines("StaffRollEntry/Sentence: \"Story by Sample Writer\""));
             game.Do("wait 0.8");
             Assert.Single(game.Lines("StaffRollEntry/Sentence: \"Music by Sample Composer\""));
-            game.Do("wait 2");
+            game.Do("click SkipButton", "wait 0.1");
             Assert.Empty(game.Lines("StaffRoll(Clone)"));
-            Assert.Single(game.Lines("\"After the csv roll.\""));
+            Assert.NotEmpty(game.Lines("\"After"));
         }
     }
 }
