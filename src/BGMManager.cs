@@ -466,8 +466,9 @@ namespace NovelGame
                 if (_loopPrimarySource.time >= crossfadeStartTime)
                 {
                     // Waits for the whole crossfade to finish before swapping, so the old primary
-                    // is already stopped when it becomes the secondary for the next pass.
-                    yield return StartCoroutine(ExecuteLoopCrossfade(namedClip));
+                    // is already stopped when it becomes the secondary for the next pass. Run as a
+                    // nested enumerator, so stopping this monitor also ends a crossfade in flight.
+                    yield return ExecuteLoopCrossfade(namedClip);
 
                     // Swap primary/secondary for next loop
                     AudioSource temp = _loopPrimarySource;

@@ -59,6 +59,19 @@ namespace NovelGame.Tests
         }
 
         [Fact]
+        public void ABgmStartedWhileASeamlessLoopCrossfadesPlaysOn()
+        {
+            using var game = TestGame.Start(
+                "com,,playbgm,seamless_loop",
+                ",,,Seamless.",
+                "com,,playbgm,morning",
+                ",,,Morning.").NewGame();
+            // The step falls inside seamless_loop's own loop crossfade, which must not stop the new track.
+            game.Do("wait 1.3", "key enter", "wait 2");
+            Assert.Single(game.Lines("BGMManager: ♪ morning (loop) vol 0.60"));
+        }
+
+        [Fact]
         public void PlayseHoldsTheStoryForItsWaitStopsByStoptimeAndStopseTextAndTalkSoundsFollowTheScriptAndTheSeVolume()
         {
             using var game = TestGame.Start(
