@@ -310,7 +310,7 @@ namespace NovelGame
                 }
             }
 
-            // スキップ状態の更新は、MainText 起動時に受け取ったオプションの値を使う。
+            // スキップ状態の更新は、オプション画面で最後に選ばれた値（起動時・オプション変更時に受け取る）を使う。
             EnsureLegacyReferences();
             bool readSkipOptionIsValid = _isReadSkipOptionEnabled;
             bool isActiveReadFlg = _userScriptManager.GetReadFlag();

@@ -446,6 +446,9 @@ namespace NovelGame
             if (SEManager.Instance != null) SEManager.Instance.PlaySE("A_decision_lab");
             _isReadSkipActive = true;
             PublishCurrentOptionState();
+            // The controller reads the published choice at once, so the next Skip press uses it.
+            EnsureLegacyReferences();
+            if (_mainTextController != null) _mainTextController.LoadOptions(CurrentOptionStore.Instance.CreateOptionRequest());
             UpdateSkipButtonSprites();
         }
 
@@ -454,6 +457,9 @@ namespace NovelGame
             if (SEManager.Instance != null) SEManager.Instance.PlaySE("A_decision_lab");
             _isReadSkipActive = false;
             PublishCurrentOptionState();
+            // The controller reads the published choice at once, so the next Skip press uses it.
+            EnsureLegacyReferences();
+            if (_mainTextController != null) _mainTextController.LoadOptions(CurrentOptionStore.Instance.CreateOptionRequest());
             UpdateSkipButtonSprites();
         }
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using NovelGame.Player;
 using TMPro;
+using UnityEngine;
 using Xunit;
 
 namespace NovelGame.Tests
@@ -67,7 +68,7 @@ namespace NovelGame.Tests
         }
 
         [Fact]
-        public void SkipFliesOverReadLinesStopsOnAKeyOrClickAndAtTheFirstUnreadLine()
+        public void SkipFliesOverReadLinesStopsOnAKeyOrClickAndAtTheFirstUnreadLineUnlessWholeSkipIsChosen()
         {
             // The lines between the tag and the jump are read once, then met again.
             var lines = new[] { "com,,setvar,auto,pass,=,0", "com,,tag,top" }
@@ -95,6 +96,11 @@ namespace NovelGame.Tests
             game.Do("click SkipButton(Clone)", "wait 3");
             Assert.Single(game.Lines("\"Never read before.\""));
             Assert.Single(game.Lines("SkipButton(Clone): [qm_skip]"));
+
+            // Whole skip chosen in the in-game Option is used by the next press: it runs over the unread lines.
+            game.Do("click MenuButton(Clone)", "key down", "key down", "key enter", "click wholeSkip", "key escape", "key escape");
+            game.Do("click SkipButton(Clone)", "wait 3");
+            Assert.Equal("TitleScene", Engine.ActiveSceneName);
         }
 
         [Fact]
