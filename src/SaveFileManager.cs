@@ -506,7 +506,8 @@ namespace NovelGame
         /// </summary>
         private void InitializeNewGameLoadState()
         {
-            _currentSessionStore.ResetLegacyNewGameLoadState();
+            // The full reset: characters, chapter and return stack start fresh too.
+            _currentSessionStore.ResetForNewGame();
             // Read lines are reloaded after the reset so a new game still skips lines read in
             // earlier playthroughs.
             _currentSessionStore.SetReadList(LoadGlobalReadList());

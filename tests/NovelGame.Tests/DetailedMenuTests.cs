@@ -47,8 +47,11 @@ namespace NovelGame.Tests
         public void TitleInTheMenuAsksNoKeepsTheMenuYesAndGototitleReachTheTitleAndNewGameStartsAfresh()
         {
             using var game = TestGame.Start(
+                "com,,charaimage,alice,x=0",
                 ",,,First line.",
+                "com,,chapter,Chapter Old",
                 "com,,setchara,alice",
+                "com,,charaimage,alice,x=0;outfit=school;express=smile",
                 ",alice,Alice,Hello.",
                 "com,,gototitle,").NewGame();
             game.Do("key enter", "click " + Menu, "key up", "key enter");
@@ -65,6 +68,9 @@ namespace NovelGame.Tests
             Assert.Equal("TitleScene", Engine.ActiveSceneName);
             game.NewGame();
             Assert.Single(game.Lines("\"First line.\""));
+            // The previous game's outfit and chapter are gone.
+            Assert.Single(game.Lines("Chara/alice: [alice_body_default_default]"));
+            Assert.Equal("", CurrentSessionStore.Instance.ChapterName);
             game.Do("click " + Menu, "key enter");
             Assert.Empty(game.Lines("CharacterContent(Clone)"));
         }
