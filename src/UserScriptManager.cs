@@ -1583,14 +1583,19 @@ namespace NovelGame
    
 
         /// <summary>
-        /// Sets all elements of the current CharacterList to the active state.
+        /// Places again, each as saved, the characters of the list whose image the loaded save holds on the chara
+        /// layer; a character that was not on screen when the save was made stays off.
         /// </summary>
         /// <param name="characterList"></param>
         public void LoadCharaImage(List<CharacterInfo.CharacterData> characterList)
         {
+            List<ImageInfo> savedImages = CurrentSessionStore.Instance.SaveImageInfo;
             foreach (var character in characterList)
             {
-                if (character == null || character.IsFileCharacterDefinition)
+                if (character == null || character.IsFileCharacterDefinition
+                    || !savedImages.Any(image => image != null
+                        && string.Equals(image.parentObjectName, "chara", StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(image.imageName, character.SpriteName, StringComparison.OrdinalIgnoreCase)))
                 {
                     continue;
                 }

@@ -19,6 +19,8 @@ namespace NovelGame.Tests
             Assert.Equal("Inside the deep file.", Shown(game));
             Assert.Single(game.Lines("Background/background: [bg_room]"));
             Assert.Single(game.Lines("Chara/alice: [alice_body_default_default] at (-400, 0)"));
+            // Only the characters on screen at the save come back, not every row of CharacterInfo.csv.
+            Assert.Empty(game.Lines("Chara/bob"));
             Assert.Single(game.Lines("ProgressBar_Instance/PercentText: \"30%\""));
             game.Do("click LogButton(Clone)");
             Assert.Equal(new[] { "Line one in the room.", "Pick one.", "You picked 2.", "Inside the deep file." },
