@@ -179,7 +179,11 @@ namespace NovelGame
             ReconcileLoadedCharacterPositionFromImageInfo(imageInfo, characterData);
             imageManager.LoadData(CurrentSessionStore.Instance.CreateImageStateRequest());
             characterInfo.LoadData(CurrentSessionStore.Instance.CreateCharacterStateRequest());
-            userScriptManager.LoadCharaImage(characterData);
+            // Only the characters whose image the save holds go back on the chara layer.
+            userScriptManager.LoadCharaImage(characterData.FindAll(character => character != null
+                && imageInfo.Exists(image => image != null
+                    && string.Equals(image.parentObjectName, "chara", System.StringComparison.OrdinalIgnoreCase)
+                    && IsImageInfoForCharacter(image, character.SpriteName))));
             imageManager.ApplySavedLayerDistortionStates(CurrentSessionStore.Instance.DistortionLayerStates);
         }
 

@@ -1583,19 +1583,15 @@ namespace NovelGame
    
 
         /// <summary>
-        /// Places again, each as saved, the characters of the list whose image the loaded save holds on the chara
-        /// layer; a character that was not on screen when the save was made stays off.
+        /// Places each character of the list on the chara layer as saved. A load passes only the characters
+        /// whose image the save holds, so one that was not on screen then stays off.
         /// </summary>
         /// <param name="characterList"></param>
         public void LoadCharaImage(List<CharacterInfo.CharacterData> characterList)
         {
-            List<ImageInfo> savedImages = CurrentSessionStore.Instance.SaveImageInfo;
             foreach (var character in characterList)
             {
-                if (character == null || character.IsFileCharacterDefinition
-                    || !savedImages.Any(image => image != null
-                        && string.Equals(image.parentObjectName, "chara", StringComparison.OrdinalIgnoreCase)
-                        && string.Equals(image.imageName, character.SpriteName, StringComparison.OrdinalIgnoreCase)))
+                if (character == null || character.IsFileCharacterDefinition)
                 {
                     continue;
                 }
