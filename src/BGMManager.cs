@@ -644,6 +644,8 @@ namespace NovelGame
             {
                 StopCoroutine(_fadeCoroutine);
                 _fadeCoroutine = null;
+                // A mixer fade-out that is cut short, or ends in StopBGM, puts the mixer back.
+                if (audioMixer != null) audioMixer.SetFloat(bgmVolumeParameter, _originalMasterVolume);
             }
             if (_crossfadeCoroutine != null)
             {
@@ -1160,9 +1162,10 @@ namespace NovelGame
                 elapsed += currentTime;
 
                 float t = elapsed / duration;
-                // The computed value is not written back to the mixer, so this loop only waits the
-                // duration before StopBGM.
+                // The computed value is written to the mixer each frame until StopBGM, which puts
+                // the mixer back.
                 float newVolumeDB = Mathf.Lerp(currentVolumeDB, targetVolumeDB, t);
+                audioMixer.SetFloat(bgmVolumeParameter, newVolumeDB);
 
                 yield return null;
             }
