@@ -13,7 +13,7 @@ namespace NovelGame
     /// that reuses the Window rows placed under Contents and moves them by a pixel offset from the
     /// newest entry.
     /// </summary>
-    public class BacklogDisplay : MonoBehaviour , IScrollHandler, IPointerDownHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
+    public class BacklogDisplay : MonoBehaviour , IScrollHandler, IPointerDownHandler, IPointerUpHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         List<LogText> backlogLogTextList;
         [SerializeField] GameObject viewportContentsPrefab;
@@ -766,6 +766,13 @@ namespace NovelGame
         public void OnEndDrag(PointerEventData eventData)
         {
             // Cleared without checks so a drag that ended during closing can't leave a flag set.
+            _isDraggingFinalSlider = false;
+            _isDraggingFinalContents = false;
+        }
+
+        public void OnPointerUp(PointerEventData eventData)
+        {
+            // A press released without dragging gets no end-drag event, so the flags are cleared here too.
             _isDraggingFinalSlider = false;
             _isDraggingFinalContents = false;
         }
