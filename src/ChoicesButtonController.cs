@@ -518,7 +518,7 @@ namespace NovelGame
         /// </summary>
         private void Navigate(Vector2 input)
         {
-            if (_buttons.Count == 0 || Time.time < _lastInputTime + INPUT_COOLDOWN)
+            if (_buttons.Count == 0 || Time.unscaledTime < _lastInputTime + INPUT_COOLDOWN)
             {
                 return;
             }
@@ -534,7 +534,7 @@ namespace NovelGame
                 }
                 _currentSelectedIndex = (_currentSelectedIndex + direction + _buttons.Count) % _buttons.Count;
                 UpdateButtonSelection();
-                _lastInputTime = Time.time;
+                _lastInputTime = Time.unscaledTime;
             }
         }
 
@@ -868,7 +868,7 @@ namespace NovelGame
             {
                 // The input is consumed during the cooldown so the caller does not treat it as its
                 // own navigation.
-                if (Time.time < _lastInputTime + INPUT_COOLDOWN)
+                if (Time.unscaledTime < _lastInputTime + INPUT_COOLDOWN)
                 {
                     return true;
                 }
@@ -892,7 +892,7 @@ namespace NovelGame
 
                 // The cooldown restarts even when nothing moved, including for small input, which
                 // throttles every call while the browser is open.
-                _lastInputTime = Time.time;
+                _lastInputTime = Time.unscaledTime;
                 return navigationInput != Vector2.zero;
             }
 
