@@ -86,8 +86,8 @@ namespace NovelGame.CommandSystem
             }
 
             // The label is the last word; with only an ID given, the last word is the ID itself,
-            // and with no arguments the index points at the command name.
-            var label = request.GetWordOrEmpty(request.Words.Count - 1);
+            // and with no arguments the label falls back to the choice ID.
+            var label = request.Words.Count > 1 ? request.GetWordOrEmpty(request.Words.Count - 1) : string.Empty;
             if (string.IsNullOrEmpty(label))
             {
                 label = choiceId;
