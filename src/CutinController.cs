@@ -100,6 +100,7 @@ namespace NovelGame
             // the banner art itself visible.
             EnsureMaskGraphic(_currentInstance);
 
+            var playedInstance = _currentInstance;
             var cutinTransform = _currentInstance.GetComponent<RectTransform>();
             var soundSettings = _currentInstance.GetComponent<CutinSoundSettings>();
             // The sound cue is optional per prefab. It plays as the slide starts, not when the
@@ -110,7 +111,10 @@ namespace NovelGame
             }
 
             yield return AnimateCutin(cutinTransform);
-            ClearCurrentInstance();
+            if (_currentInstance == playedInstance)
+            {
+                ClearCurrentInstance();
+            }
         }
 
         /// <summary>
