@@ -55,6 +55,8 @@ namespace NovelGame
                     _backgroundImageComponent.color = Color.white;
                     _backgroundImageComponent.preserveAspect = preserveAspect;
                     _backgroundImageComponent.enabled = true;
+                    var backgroundMask = _backgroundImageComponent.GetComponent<Mask>();
+                    if (backgroundMask != null) backgroundMask.enabled = true;
                 }
                 
                 ApplyCompositeScaleCorrection();
@@ -64,6 +66,8 @@ namespace NovelGame
                 _hasCompositeBackground = false;
                 _backgroundImageComponent.sprite = null;
                 _backgroundImageComponent.enabled = false;
+                var backgroundMask = _backgroundImageComponent.GetComponent<Mask>();
+                if (backgroundMask != null) backgroundMask.enabled = false;
             }
 
             if (_imageComponent != null)
