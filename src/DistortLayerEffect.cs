@@ -22,7 +22,10 @@ namespace NovelGame
 
         private void OnEnable()
         {
-            ApplyToChildren();
+            if (_isDistorted || _isBlurred)
+            {
+                ApplyToChildren();
+            }
         }
 
         private void OnDisable()
