@@ -78,9 +78,20 @@ namespace NovelGame.DomainSystem
 
         public bool IsCurrentBranchActive
         {
-            // Outside any if block everything is active. Only the innermost block is checked, so
-            // parent blocks are not consulted here.
-            get { return _conditionalStates.Count == 0 || _conditionalStates.Peek().IsCurrentBranchActive; }
+            // Outside any if block everything is active. Every open block is checked, so a line runs
+            // only when all enclosing blocks are active.
+            get
+            {
+                foreach (var state in _conditionalStates)
+                {
+                    if (!state.IsCurrentBranchActive)
+                    {
+                        return false;
+                    }
+                }
+
+                return true;
+            }
         }
 
         public void Register(string ruleId, Func<DomainRuleEvaluationRequest, DomainRuleEvaluationResult> evaluator)
