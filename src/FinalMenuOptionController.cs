@@ -55,6 +55,7 @@ namespace NovelGame
         public void Initialize()
         {
             _lastInteractionFrame = -1;
+            SelectOption(-1, false);
             CacheReferences();
             RegisterEvents();
             LoadOptionSettings();
@@ -125,10 +126,10 @@ namespace NovelGame
             _textSeOnButton = EnsureButton(_textSeOnImage != null ? _textSeOnImage.transform : null);
             _textSeOffButton = EnsureButton(_textSeOffImage != null ? _textSeOffImage.transform : null);
             _resetButton = EnsureButton(FindRect("ResetName"));
-            _bgmBar = CreateBar("BGMbackground", "BGMslider", _bgmValueText, OnBgmVolumeChanged, OptionIndexBgm);
-            _seBar = CreateBar("SEbackground", "SEslider", _seValueText, OnSeVolumeChanged, OptionIndexSe);
-            _textSpeedBar = CreateBar("TextSpeedbackground", "TextSpeedslider", _textSpeedValueText, OnTextSpeedChanged, OptionIndexTextSpeed);
-            _autoDisplayBar = CreateBar("AutoDisplaybackground", "AutoDisplayslider", _autoDisplayValueText, OnAutoDisplayChanged, OptionIndexAutoDisplay);
+            _bgmBar = _bgmBar ?? CreateBar("BGMbackground", "BGMslider", _bgmValueText, OnBgmVolumeChanged, OptionIndexBgm);
+            _seBar = _seBar ?? CreateBar("SEbackground", "SEslider", _seValueText, OnSeVolumeChanged, OptionIndexSe);
+            _textSpeedBar = _textSpeedBar ?? CreateBar("TextSpeedbackground", "TextSpeedslider", _textSpeedValueText, OnTextSpeedChanged, OptionIndexTextSpeed);
+            _autoDisplayBar = _autoDisplayBar ?? CreateBar("AutoDisplaybackground", "AutoDisplayslider", _autoDisplayValueText, OnAutoDisplayChanged, OptionIndexAutoDisplay);
             BuildOptionItems();
 
             GameManager gm = FindFirstObjectByType<GameManager>();
