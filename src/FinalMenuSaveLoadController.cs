@@ -265,6 +265,19 @@ namespace NovelGame
 
         private void CacheRows()
         {
+            if (_rowParent != null)
+            {
+                for (int i = _rowParent.childCount - 1; i >= 0; i--)
+                {
+                    Transform child = _rowParent.GetChild(i);
+                    if (child.name.StartsWith("SaveFilebackground", StringComparison.OrdinalIgnoreCase))
+                    {
+                        child.SetParent(null, false);
+                        Destroy(child.gameObject);
+                    }
+                }
+            }
+
             _rows.Clear();
 
             RectTransform[] allRects = GetComponentsInChildren<RectTransform>(true);
