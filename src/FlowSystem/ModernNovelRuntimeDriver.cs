@@ -120,6 +120,10 @@ namespace NovelGame.FlowSystem
                 _lineIndex++;
                 RunUntilBlocked();
             }
+            else if (!_isWaitingForLineAdvance)
+            {
+                RunUntilBlocked();
+            }
         }
 
         /// <summary>
@@ -215,7 +219,8 @@ namespace NovelGame.FlowSystem
         private void RunUntilBlocked()
         {
             int guard = 0;
-            while (_isRunning && !_isWaitingForLineAdvance && !_isWaitingForWaitCommand)
+            while (_isRunning && !_isWaitingForLineAdvance && !_isWaitingForWaitCommand
+                && ModernCurrentSessionStore.Instance.CurrentMode != GameSystemMode.Choice)
             {
                 if (_activeFile == null || _lineIndex >= _activeFile.Lines.Count)
                 {
@@ -229,8 +234,8 @@ namespace NovelGame.FlowSystem
                 }
 
                 // At most 256 non-empty-check iterations per call, so a tagjump loop cannot freeze
-                // a frame. Once the limit is hit, processing stays paused until the next advance
-                // or wait end calls this again. Update does not call it when the driver is idle.
+                // a frame. Once the limit is hit, processing pauses and Update calls this again on
+                // the next frame.
                 if (guard++ >= 256)
                 {
                     Debug.LogWarning("[ModernNovelRuntimeDriver] Script processing limit reached in one frame.");
@@ -307,10 +312,14 @@ namespace NovelGame.FlowSystem
                 return;
             }
 
-            // A choice keeps the index on the choice row and leaves the loop running. The loop
-            // only stops when the guard limit is reached.
+            // A choice moves the index past the choice row, and the loop then stops until the
+            // session leaves Choice mode.
             if (ModernCurrentSessionStore.Instance.CurrentMode == GameSystemMode.Choice)
             {
+                if (!movedByDriver)
+                {
+                    _lineIndex++;
+                }
                 return;
             }
 
@@ -378,12 +387,11 @@ namespace NovelGame.FlowSystem
                 case "cheatjump":
                     if (arguments.Count > 0)
                     {
-                        // With the gate off, cheatjump reports that it moved the script, so the
-                        // line index is not advanced. The same cheatjump row then runs again on
-                        // the next loop pass until the guard limit is reached.
+                        // With the gate off, cheatjump reports that it did not move the script,
+                        // so the line index advances past the cheatjump row.
                         if (string.Equals(commandName, "cheatjump", StringComparison.Ordinal) && !CheatJumpGate.Enabled)
                         {
-                            return true;
+                            return false;
                         }
 
                         return TryJumpTag(arguments[0]);
