@@ -36,6 +36,11 @@ namespace NovelGame.InfrastructureSystem
 
         public bool HandleAudioPlayback(AudioPlaybackRequest request)
         {
+            if (this == null)
+            {
+                return false;
+            }
+
             ModernDebugTrace.Log(
                 "Infrastructure",
                 $"audio request received. action={request.Action}, audioId={request.AudioId}, volume={request.Volume}",
