@@ -37,8 +37,8 @@ namespace NovelGame.InputSystem
         private static readonly string[] LogEnabled = { "LogContent" };
 
         /// <summary>
-        /// Visible is null in every rule, so ValidateRuleDefinitions logs an error for every
-        /// enabled id, and presentations receive a null visible list.
+        /// Visible is null in every rule: no visibility filter, so presentations receive a null
+        /// visible list and show all content, and ValidateRuleDefinitions skips the visible check.
         /// </summary>
         private static readonly InteractionStateContentRule NovelRule = new InteractionStateContentRule(NovelEnabled, null);
         private static readonly InteractionStateContentRule ChoiceRule = new InteractionStateContentRule(ChoiceEnabled, null);
@@ -193,13 +193,19 @@ namespace NovelGame.InputSystem
         }
 
         /// <summary>
-        /// Checks for empty or duplicate ids, then logs an error for each enabled id missing from
-        /// the visible list. It does not throw.
+        /// Checks for empty or duplicate ids, then, where a visible list is given, logs an error
+        /// for each enabled id missing from it. It does not throw.
         /// </summary>
         private static void ValidateRule(string ruleName, InteractionStateContentRule rule)
         {
             ValidateContentIdList(ruleName, "Enabled", rule.EnabledContentIds);
             ValidateContentIdList(ruleName, "Visible", rule.VisibleContentIds);
+
+            // A null visible list means no visibility filter, so every enabled id is visible.
+            if (rule.VisibleContentIds == null)
+            {
+                return;
+            }
 
             HashSet<string> visibleSet = new HashSet<string>();
             AddContentIds(visibleSet, rule.VisibleContentIds);
