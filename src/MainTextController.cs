@@ -497,6 +497,7 @@ namespace NovelGame
             text = TMProRubyUtil.RemoveRubyTag(TMProRubyUtil.NormalizeLegacyRubyTags(text));
             text = new System.Text.RegularExpressions.Regex(@"\\[sS][eE]\{([^}]+)\}").Replace(text, "");
             text = text.Replace("\\b", "").Replace("\\endb", "");
+            text = text.Replace("\\i", "").Replace("\\endi", "");
             // Runs last, so any unknown \tag leaves only its letters.
             text = text.Replace("\\", "");
             return text;
@@ -897,7 +898,14 @@ namespace NovelGame
 
                 // Set through TMP_Ruby so the ruby is expanded and its logical character count
                 // matches the new text.
-                tmpRuby.Text = ApplyMessageWindowWrapping(displayText);
+                if (tmpRuby != null)
+                {
+                    tmpRuby.Text = ApplyMessageWindowWrapping(displayText);
+                }
+                else
+                {
+                    _mainTextObject.text = ApplyMessageWindowWrapping(displayText);
+                }
                 _nameTextObject.text = FormatSpeakerNameForDisplay(speakerName);
                 GameEvents.Trigger.TextDisplayed(backlogSpeakerName, displayText);
                 _imageManager.UpdateCharacterColorState(speakerName);
