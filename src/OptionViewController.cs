@@ -487,7 +487,7 @@ namespace NovelGame
 
         private void OnResetButtonClicked()
         {
-            OnResetConfirm();
+            ShowConfirmationView();
         }
 
         /// <summary>

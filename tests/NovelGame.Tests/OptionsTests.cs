@@ -69,6 +69,8 @@ namespace NovelGame.Tests
             Assert.Single(game.Lines(Panel + "textSEOff: [opt_textseoff_on]"));
 
             game.Do("click ResetButton");
+            Assert.Single(game.Lines(Panel + "seVolumeText: \"50\""));
+            game.Do("click YesButton");
             Assert.Single(game.Lines(Panel + "seVolumeText: \"75\""));
             Assert.Single(game.Lines(Panel + "textSEOn: [opt_textseon_on]"));
             game.Do("key escape", "key escape", "key enter", "key enter");
