@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using NovelGame.CommandSystem;
 using DebugTrace = NovelGame.DebugSystem.ModernDebugTrace;
 using WindowSystem = NovelGame.WindowSystem;
@@ -317,14 +318,14 @@ namespace NovelGame.PresentationSystem
 
         private static float ParseFloatOrDefault(string raw, float defaultValue)
         {
-            // float.TryParse without a culture argument uses the current culture, so "1.5" may
-            // fail to parse where the decimal mark is a comma.
-            return float.TryParse(raw, out float value) ? value : defaultValue;
+            // Parsed with the invariant culture, so "1.5" reads the same whatever the system's
+            // decimal mark is.
+            return float.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : defaultValue;
         }
 
         private static float ReadFloatSetting(string settings, string key, float defaultValue)
         {
-            return float.TryParse(ReadSettingOrDefault(settings, key, string.Empty), out float value) ? value : defaultValue;
+            return float.TryParse(ReadSettingOrDefault(settings, key, string.Empty), NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : defaultValue;
         }
 
         /// <summary>
