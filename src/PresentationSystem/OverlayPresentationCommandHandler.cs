@@ -122,7 +122,7 @@ namespace NovelGame.PresentationSystem
 
         private static float ParseFloatOrDefault(string raw, float defaultValue)
         {
-            return float.TryParse(raw, out float value) ? value : defaultValue;
+            return float.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value) ? value : defaultValue;
         }
     }
 }
