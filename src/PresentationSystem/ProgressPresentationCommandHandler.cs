@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using NovelGame.CommandSystem;
 
 namespace NovelGame.PresentationSystem
@@ -59,12 +60,12 @@ namespace NovelGame.PresentationSystem
         }
 
         /// <summary>
-        /// Uses the current culture's number format; an unparsable or missing value falls back to
+        /// Uses the invariant culture's number format; an unparsable or missing value falls back to
         /// 0.
         /// </summary>
         private static float ParseFloatOrDefault(string raw, float defaultValue)
         {
-            return float.TryParse(raw, out float value) ? value : defaultValue;
+            return float.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : defaultValue;
         }
     }
 }
