@@ -255,9 +255,11 @@ namespace NovelGame
             }
 
             // フェードアウトまたは不明処理が終わってから共通処理
-            _gameUpdateManager.RestorePreviousMode();
+            // With NextFlag the script has already moved on and its own lines set the mode, so the
+            // mode is restored only for a text that holds the script.
             if (!data.NextFlag)
             {
+                _gameUpdateManager.RestorePreviousMode();
                 _userScriptManager.GoToTheNextLine();
             }
 
@@ -310,7 +312,7 @@ namespace NovelGame
             tmpText.maxVisibleCharacters = 0;
 
             // 1文字ずつ表示していく
-            while (logicalCharacterCount < totalLogicalCharacters)
+            while (tmpText != null && logicalCharacterCount < totalLogicalCharacters)
             {
                 // 表示対象の文字インデックス（expandedVisibleCharacterCountは次に表示する文字，
                 // つまり今から表示する文字のインデックスを示す）
@@ -335,6 +337,8 @@ namespace NovelGame
                 }
 
                 // ディレイ -> 表示処理
+
+                if (tmpText == null) yield break;
 
                 // 次の文字を表示可能にする
                 logicalCharacterCount++;

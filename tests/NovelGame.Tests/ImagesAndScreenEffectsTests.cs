@@ -199,7 +199,9 @@ namespace NovelGame.Tests
                 "com,,starttelepathy,",
                 ",alice,Alice,(Can you hear me?)",
                 "com,,endtelepathy,",
-                ",,,Out loud.");
+                "com,,puttext,in=typewriter;out=fade;text=Bye;time=0.5;nextflag=true",
+                ",,,Out loud.",
+                ",,,The end.");
             game.NewGame().Do("wait 1", "key enter");
             Assert.Empty(game.Lines("MessageWindow"));
             Assert.Empty(game.Lines("QuickMenu"));
@@ -226,6 +228,8 @@ namespace NovelGame.Tests
             Assert.True(SaveFileManager.Instance.GetCurrentTelepathyFlag());
             Assert.Equal("Out loud.", Next(game));
             Assert.False(SaveFileManager.Instance.GetCurrentTelepathyFlag());
+            // The typed text fades out beside the story, which goes on.
+            Assert.Equal("The end.", Next(game));
 
             // Where the mouse presses (the message window, below the centre), a particle burst plays.
             game.Do("click MessageWindow");
