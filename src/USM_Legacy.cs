@@ -1009,7 +1009,7 @@ namespace NovelGame
         private void HandleWaitCommand(string[] words)
         {
             // A missing or unreadable time defaults to 1 second.
-            float time = ConvertToFloat(words[3], 1f);
+            float time = ConvertToFloat(words.Length > 3 ? words[3] : null, 1f);
             GameUpdateManager.TurnOnWaitMode();
             StartCoroutine(WaitCoroutine(time));
         }
@@ -1823,6 +1823,7 @@ namespace NovelGame
                     if (fadeOutOrStopFlag && !fadeInFlag)
                     {
                         // コルーチン側で次の行へ進む
+                        GameUpdateManager.TurnOnWaitMode();
                         StartCoroutine(FadeOutThenPlayCoroutine(bgmName, fadeOutPhaseTime, volumeOverride));
                         // Returns early because the coroutine advances the line, which avoids
                         // advancing twice.
@@ -1854,6 +1855,7 @@ namespace NovelGame
             yield return new WaitForSeconds(fadeOutTime + 0.1f); // フェードアウト完了を待つ
             BGMManager.Instance.PlayBGM(bgmName, 0f, volumeOverride); // 新しいBGMをすぐ再生（フェードなし）
             PublishCurrentBGMState();
+            GameUpdateManager.RestorePreviousMode();
             GoToTheNextLine();
         }
 
@@ -2075,7 +2077,7 @@ namespace NovelGame
             // オプションパラメータの処理 (words[4]が存在し、かつ空でない場合のみ解析)
             if (words.Length > 4 && !string.IsNullOrEmpty(words[4].Trim()))
             {
-                var optionalParams = ParseKeyValueSettings(words[4]);
+                var optionalParams = ParseKeyValueSettings(string.Join(",", words.Skip(4)).TrimEnd(','));
 
                 if (optionalParams.TryGetValue("tagname", out string tagVal))
                 {
@@ -2361,7 +2363,7 @@ namespace NovelGame
         {
             // A branch is considered only when this level's if has not yet taken one. Being
             // exactly one level behind means no branch was taken. Once a branch runs, the counters
-            // are equal and later elseif lines skip.
+            // are equal and later elseif lines skip to the block's ifend.
             if (currentIndentNum + 1 == textIndentNum)
             {
                 if (VariablesManager.EvaluateExpression(condition))
@@ -2374,6 +2376,10 @@ namespace NovelGame
                 {
                     SkipToNextConditionalState();
                 }
+            }
+            else if (currentIndentNum == textIndentNum)
+            {
+                SkipToMatchingIfEnd();
             }
             else
             {
@@ -2393,6 +2399,10 @@ namespace NovelGame
                 currentIndentNum++;
                 PublishCurrentIndents();
                 GoToTheNextLine();
+            }
+            else if (currentIndentNum == textIndentNum)
+            {
+                SkipToMatchingIfEnd();
             }
             else
             {
@@ -2419,7 +2429,40 @@ namespace NovelGame
             {
                 textIndentNum--;
                 PublishCurrentIndents();
-                GoToTheNextLine();
+                // Still inside a block whose branch is not taken, so skipping goes on.
+                if (currentIndentNum < textIndentNum)
+                {
+                    SkipToNextConditionalState();
+                }
+                else
+                {
+                    GoToTheNextLine();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A branch of this block was already taken, so the rest of the block is passed over
+        /// whole: moves forward to the ifend that closes it, nested blocks included, and runs it.
+        /// </summary>
+        private void SkipToMatchingIfEnd()
+        {
+            int depth = 0;
+            while (true)
+            {
+                CurrentLineNumber++;
+                PublishCurrentLineNumber();
+                string sentence = GetCurrentSentence();
+                string commandName = sentence.Split(',')[2].ToLower();
+                if (commandName == "if")
+                {
+                    depth++;
+                }
+                else if (commandName == "ifend" && depth-- == 0)
+                {
+                    ExecuteStatement(sentence);
+                    return;
+                }
             }
         }
 
@@ -2594,7 +2637,7 @@ namespace NovelGame
                             parsedSettings.Visibled = Convert.ToBoolean(varValue);
                             break;
                         case "time":
-                            parsedSettings.Time = float.Parse(varValue);
+                            parsedSettings.Time = float.Parse(varValue, System.Globalization.CultureInfo.InvariantCulture);
                             break;
                         case "nextflag":
                             parsedSettings.NextFlag = Convert.ToBoolean(varValue);
