@@ -2084,6 +2084,7 @@ namespace NovelGame
                 else if (!fadeIn && fadeOut)
                 {
                     // フェードアウト後に新しいBGMを再生
+                    GameUpdateManager.TurnOnWaitMode();
                     StartCoroutine(FadeOutThenPlayCoroutine(bgmName, crossfadeOutFadeTime, volumeOverride));
                     // The coroutine advances the line itself, so this path must return before the
                     // shared advance at the end.
@@ -2118,6 +2119,7 @@ namespace NovelGame
             // フェードイン無しでBGMを再生
             BGMManager.Instance.PlayBGM(bgmName, 0f, volumeOverride);
             PublishCurrentBGMState();
+            GameUpdateManager.RestorePreviousMode();
             GoToTheNextLine();
         }
 
@@ -2402,7 +2404,7 @@ namespace NovelGame
             // 4番目のコマンドトークンがパラメータ文字列 (セパレータ=または;を含む)
             if (words.Length > 4 && !string.IsNullOrEmpty(words[4].Trim()))
             {
-                Dictionary<string, string> parsedParameter = ParseKeyValueSettings(words[4]);
+                Dictionary<string, string> parsedParameter = ParseKeyValueSettings(string.Join(",", words.Skip(4)).TrimEnd(','));
 
                 // tagnameの処理
                 if (parsedParameter.TryGetValue("tagname", out string parsedTagName))
@@ -2426,9 +2428,9 @@ namespace NovelGame
                 // argumentsの処理(渡す値、カンマ区切り)
                 if (parsedParameter.TryGetValue("arguments", out string argsValueStr))
                 {
-                    // The values are split again on commas. This parameter arrives whole only if
-                    // the line-level comma split kept it together. ExecuteStatement splits the
-                    // whole line on commas first, so a comma in words[4] has already cut the list.
+                    // The values are split again on commas. ExecuteStatement splits the whole line
+                    // on commas first, so the parameter string is rejoined from every field after
+                    // the file name (trailing empty fields dropped) before it is parsed.
                     string[] argValueArray = argsValueStr.Split(',');
                     foreach (string argVal in argValueArray)
                     {
@@ -2700,7 +2702,8 @@ namespace NovelGame
         private void ProcessElseIf(string condition)
         {
             // An elseif can take its branch only when the innermost if has no branch taken yet.
-            // Once a branch is taken, the depths are equal and every later elseif skips forward.
+            // Once a branch is taken, the depths are equal and every later elseif skips to the
+            // block's ifend.
             if (currentIndentNum + 1 == textIndentNum)
             {
                 if (this.VariablesManager.EvaluateExpression(condition))
@@ -2713,6 +2716,10 @@ namespace NovelGame
                 {
                     SkipToNextConditionalState() ;
                 }
+            }
+            else if (currentIndentNum == textIndentNum)
+            {
+                SkipToMatchingIfEnd();
             }
             else
             {
@@ -2728,6 +2735,10 @@ namespace NovelGame
                 currentIndentNum++;
                 PublishCurrentIndents();
                 GoToTheNextLine();
+            }
+            else if (currentIndentNum == textIndentNum)
+            {
+                SkipToMatchingIfEnd();
             }
             else
             {
@@ -2752,7 +2763,14 @@ namespace NovelGame
             {
                 textIndentNum--;
                 PublishCurrentIndents();
-                GoToTheNextLine();
+                if (currentIndentNum < textIndentNum)
+                {
+                    SkipToNextConditionalState();
+                }
+                else
+                {
+                    GoToTheNextLine();
+                }
             }
         }
 
@@ -2780,6 +2798,31 @@ namespace NovelGame
                     || commandName == "else"
                     || commandName == "ifend"));
             ExecuteStatement(sentence);
+        }
+
+        /// <summary>
+        /// A branch of this block was already taken, so the rest of the block is passed over
+        /// whole: moves forward to the ifend that closes it, nested blocks included, and runs it.
+        /// </summary>
+        private void SkipToMatchingIfEnd()
+        {
+            int depth = 0;
+            while (true)
+            {
+                CurrentLineNumber++;
+                PublishCurrentLineNumber();
+                string sentence = GetCurrentSentence();
+                string commandName = sentence.Split(',')[2].ToLower();
+                if (commandName == "if")
+                {
+                    depth++;
+                }
+                else if (commandName == "ifend" && depth-- == 0)
+                {
+                    ExecuteStatement(sentence);
+                    return;
+                }
+            }
         }
 
         /// <summary>
@@ -3889,7 +3932,7 @@ namespace NovelGame
                             parsedSettings.Visibled = Convert.ToBoolean(value);
                             break;
                         case "time":
-                            parsedSettings.Time = float.Parse(value);
+                            parsedSettings.Time = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
                             break;
                         case "nextflag":
                             parsedSettings.NextFlag = Convert.ToBoolean(value);

@@ -51,7 +51,7 @@ namespace NovelGame.Tests
                     "com,,setvar,int,score,=,5",
                     "com,,setvar,int,score,+=,3",
                     ",,,Score is v[score].",
-                    "com,,changefile,side,tagname=sub",
+                    "com,,changefile,side,arguments=tea,2,6;types=string,int,int;tagname=sub,",
                     ",,,Back from the side file.",
                     "com,,tagjump,t1",
                     ",,,Skipped by tagjump.",
@@ -69,14 +69,14 @@ namespace NovelGame.Tests
                 ("side", string.Join("\n",
                     ",,,Not reached.",
                     "com,,tag,sub",
-                    ",,,In the side file.",
+                    ",,,In the side file: v[side_0] v[side_1] v[side_2].",
                     "com,,return,",
                     "com,,tag,far",
                     ",,,After debugjump.",
                     "com,,debugjump,home")));
             game.NewGame();
             Assert.Equal("Day One", CurrentSessionStore.Instance.ChapterName);
-            Assert.Equal(new[] { "Score is 8.", "In the side file.", "Back from the side file.", "After tagjump.", "After debugjump.", "Cheatjump passed over." },
+            Assert.Equal(new[] { "Score is 8.", "In the side file: tea 2 6.", "Back from the side file.", "After tagjump.", "After debugjump.", "Cheatjump passed over." },
                 Read(game, 6));
 
             // The gate is the editor tool's; in the game it stays off.
@@ -107,14 +107,17 @@ namespace NovelGame.Tests
                 "com,,setvar,bool,off,=,false",
                 "com,,if,v[score]==7", ",,,int if", "com,,elseif,v[score]==8", ",,,int elseif", "com,,else,", ",,,int else", "com,,ifend,",
                 "com,,if,v[name]==Bob", ",,,string if", "com,,elseif,v[name]==Alice", ",,,string elseif", "com,,ifend,",
+                // Nested blocks inside a branch not taken are skipped with it.
+                "com,,if,v[score]==7", "com,,if,v[score]==8", ",,,nested if", "com,,ifend,", ",,,outer if", "com,,else,", ",,,outer else", "com,,ifend,",
+                "com,,if,v[score]==8", ",,,taken", "com,,else,", "com,,if,v[score]==8", ",,,nested else", "com,,ifend,", "com,,ifend,",
             };
             for (int i = 0; i < cases.Length; i++)
                 lines.AddRange(new[] { "com,,if," + cases[i].condition, $",,,{i} true", "com,,else,", $",,,{i} false", "com,,ifend," });
 
             using var game = TestGame.Start(lines.ToArray());
             game.NewGame();
-            var expected = new[] { "int elseif", "string elseif" }.Concat(cases.Select((c, i) => $"{i} {(c.expected ? "true" : "false")}"));
-            Assert.Equal(expected, Read(game, cases.Length + 2));
+            var expected = new[] { "int elseif", "string elseif", "outer else", "taken" }.Concat(cases.Select((c, i) => $"{i} {(c.expected ? "true" : "false")}"));
+            Assert.Equal(expected, Read(game, cases.Length + 4));
         }
     }
 }

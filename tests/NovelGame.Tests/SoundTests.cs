@@ -45,8 +45,9 @@ namespace NovelGame.Tests
             game.Do("key enter");
             Assert.Single(game.Lines("BGMManager: ♪ seamless_loop vol 0.40"));
 
-            // Fade-out then play: the old track is gone before the new one starts at full volume.
-            game.Do("key enter", "wait 0.5");
+            // Fade-out then play: the old track is gone before the new one starts at full volume; an Enter
+            // during the fade skips no line.
+            game.Do("key enter", "key enter", "wait 0.5");
             Assert.Empty(game.Lines("♪ seamless_loop"));
             Assert.Single(game.Lines("BGMManager: ♪ morning (loop) vol 0.40"));
             Assert.NotEmpty(game.Lines("\"Morning"));
