@@ -27,6 +27,11 @@ namespace NovelGame.WindowSystem
         protected bool _isInteractable = true;
 
         /// <summary>
+        /// Hide animation still running, if any
+        /// </summary>
+        private IEnumerator _hideCoroutine;
+
+        /// <summary>
         /// Awake()
         /// </summary>
         protected virtual void Awake()
@@ -66,6 +71,14 @@ namespace NovelGame.WindowSystem
             {
                 if (IsActive) return;
 
+                // A hide still animating out has not popped this window yet; cancel it and keep that entry.
+                bool wasHiding = _hideCoroutine != null;
+                if (wasHiding)
+                {
+                    StopCoroutine(_hideCoroutine);
+                    _hideCoroutine = null;
+                }
+
                 // Activated before the animation coroutine starts, because StartCoroutine fails on
                 // an inactive GameObject.
                 gameObject.SetActive(true);
@@ -77,7 +90,7 @@ namespace NovelGame.WindowSystem
                 {
                     Debug.LogWarning($"[BaseWindow.Show] WindowManager.Instance is null. Window: {gameObject.name}");
                 }
-                else
+                else if (!wasHiding)
                 {
                     // Pushed at the start of Show, and popped in ExecuteHide only after the hide
                     // animation. The window stays on the stack while it animates out.
@@ -132,7 +145,8 @@ namespace NovelGame.WindowSystem
                 {
                     // The coroutine runs on this still-active object; ExecuteHide deactivates it
                     // only after the animation finishes.
-                    StartCoroutine(PlayHideAnimationCoroutine(animatable));
+                    _hideCoroutine = PlayHideAnimationCoroutine(animatable);
+                    StartCoroutine(_hideCoroutine);
                 }
                 else
                 {
@@ -155,7 +169,8 @@ namespace NovelGame.WindowSystem
             // non-interactable until its next Show animation finishes or SetInteractable is
             // called.
             _isInteractable = false;
-            yield return StartCoroutine(animatable.PlayHideAnimation());
+            yield return animatable.PlayHideAnimation();
+            _hideCoroutine = null;
             ExecuteHide();
         }
 
