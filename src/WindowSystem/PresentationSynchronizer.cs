@@ -165,9 +165,11 @@ namespace NovelGame.WindowSystem
             bool changed = false;
             changed |= ReplaceIds(visibleContentIds, _stateVisibleIds);
             changed |= ReplaceIds(enabledContentIds, _stateEnabledIds);
-            // The flags are set after ReplaceIds runs. Switching from null to an empty list
-            // changes nothing in the set, so no Refresh happens even though the filter now hides
+            // The flags are set after ReplaceIds runs. Switching between null and an empty list
+            // counts as a change too, so Refresh runs when the filter starts or stops hiding
             // everything.
+            changed |= _hasStateVisibleSet != (visibleContentIds != null);
+            changed |= _hasStateEnabledList != (enabledContentIds != null);
             _hasStateVisibleSet = visibleContentIds != null;
             _hasStateEnabledList = enabledContentIds != null;
 
@@ -180,7 +182,8 @@ namespace NovelGame.WindowSystem
         public void ApplyTabSelection(IReadOnlyList<string> selectedContentIds)
         {
             bool changed = ReplaceIds(selectedContentIds, _tabSelectedIds);
-            // The same null-to-empty caveat applies here: the flag flips but no Refresh runs.
+            // Switching between null and an empty list also counts as a change here.
+            changed |= _hasTabSelection != (selectedContentIds != null);
             _hasTabSelection = selectedContentIds != null;
             if (changed)
             {
