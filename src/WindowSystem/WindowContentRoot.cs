@@ -43,10 +43,10 @@ namespace NovelGame.WindowSystem
         private bool _warnedUnsafeDisableWhenHidden;
 
         /// <summary>
-        /// Starts as true and is then overwritten in Awake from activeSelf. A root that starts
+        /// Starts as false and is then overwritten in Awake from activeSelf. A root that starts
         /// inactive is therefore treated as hidden.
         /// </summary>
-        private bool _isVisible = true;
+        private bool _isVisible = false;
 
         private bool _isInteractionEnabled = true;
 
@@ -410,9 +410,13 @@ namespace NovelGame.WindowSystem
                 _interactiveContentController = null;
             }
 
-            // The self-check is applied only to the interactive cache. Assigning the root as its
-            // own controller would make TryHandleBack call itself.
+            // The same self-check is applied to the back handler cache, so TryHandleBack never
+            // calls itself.
             _backHandler = _contentController as IBackHandler;
+            if (ReferenceEquals(_backHandler, this))
+            {
+                _backHandler = null;
+            }
         }
 
         private int CountContentControllerCandidates()
