@@ -51,7 +51,6 @@ namespace NovelGame.WindowSystem
                 }
 
                 Instance = this;
-                _windowStack = new Stack<IWindow>();
                 EnsureRootOnStack();
             }
             catch (System.Exception ex)
