@@ -149,13 +149,13 @@ namespace NovelGame
             // list order, so index 0 of the second file follows the last line of the first file.
             // For example, files of 10 and 5 lines give global indices 0-9 and 10-14. _sentences
             // and _lineMapping share these indices.
-            foreach (var _textFiii in _textFiles)
+            foreach (var textFile in _textFiles)
             {
-                var rd = new StringReader(_textFiii.text);
+                var stringReader = new StringReader(textFile.text);
                 int localLineNumber = 0;
-                while (rd.Peek() != -1)
+                while (stringReader.Peek() != -1)
                 {
-                    string readline = rd.ReadLine();
+                    string readline = stringReader.ReadLine();
                     _sentences.Add(readline);
 
                     // タグ名を抽出
@@ -172,7 +172,7 @@ namespace NovelGame
 
                     // The file name stored here is the TextAsset name. changefile and tagjump
                     // compare against this exact, case-sensitive value.
-                    _lineMapping[globalLineNumber] = (_textFiii.name, localLineNumber, tagName);
+                    _lineMapping[globalLineNumber] = (textFile.name, localLineNumber, tagName);
                     globalLineNumber++;
                     localLineNumber++;
                 }
@@ -405,12 +405,12 @@ namespace NovelGame
             PublishCurrentLineNumber();
 
             // 新しい行の文字列を取得し、文かどうかを調べる
-            string sentense = GetCurrentSentence();
+            string sentence = GetCurrentSentence();
 
-            bool isStatement = IsStatement(sentense);
+            bool isStatement = IsStatement(sentence);
             readFlag = CurrentSessionStore.Instance.IsReadLine(CurrentLineNumber);
 
-            string[] words = sentense.Split(',');
+            string[] words = sentence.Split(',');
             string fileName = "";
             int localLine = 0;
             string tagName = "";
@@ -427,14 +427,14 @@ namespace NovelGame
             NovelDebugStateLogger.LogLine(CurrentLineNumber, fileName, localLine, tagName, commandPreview, isStatement);
             // Text display runs for both statements and plain text. The isStatement flag lets
             // MainTextController tell the two apart.
-            MainTextController.DisplayText(sentense, isStatement, false);
+            MainTextController.DisplayText(sentence, isStatement, false);
 
             // 文だったら
             if (isStatement)
             {
                 // Statements go through the GameManager's UserScriptManager instead of this
                 // class's ExecuteStatement.
-                ActiveUserScriptManager.ExecuteStatement(sentense);
+                ActiveUserScriptManager.ExecuteStatement(sentence);
             }
             // 文ではない
             // テキストを出し切り
@@ -2471,24 +2471,24 @@ namespace NovelGame
         /// </summary>
         private void SkipToNextConditionalState()
         {
-            string _com = "";
-            string sentense = "";
+            string commandName = "";
+            string sentence = "";
             do
             {
                 CurrentLineNumber++;
                 PublishCurrentLineNumber();
 
-                sentense = GetCurrentSentence();
+                sentence = GetCurrentSentence();
 
-                string[] word = sentense.Split(',');
+                string[] words = sentence.Split(',');
 
                 // Every skipped line must have at least three comma fields. Plain text lines with
                 // fewer fields throw here.
-                _com = word[2].ToLower();
+                commandName = words[2].ToLower();
 
-            } while (_com != "if" && _com != "elseif" && _com != "else" && _com != "ifend");
+            } while (commandName != "if" && commandName != "elseif" && commandName != "else" && commandName != "ifend");
 
-            ExecuteStatement(sentense);
+            ExecuteStatement(sentence);
         }
 
         private void AddCharaList(string charaName)
