@@ -2575,8 +2575,8 @@ namespace NovelGame
 
             VariablesManager.SetVariable("progressnum", "+=", progressBarUpdateValue, "int");
 
-            object progressbarObj = VariablesManager.GetVariable("progressnum");
-            if (progressbarObj == null)
+            object progressNumObj = VariablesManager.GetVariable("progressnum");
+            if (progressNumObj == null)
             {
                 Debug.LogError("UserScriptManager: updateprogressbar - VariablesManagerから \"progressnum\" の値を取得できませんでした。");
                 GoToTheNextLine();
@@ -2587,11 +2587,11 @@ namespace NovelGame
             int progressBarValue;
             try
             {
-                progressBarValue = Convert.ToInt32(progressbarObj);
+                progressBarValue = Convert.ToInt32(progressNumObj);
             }
             catch (Exception e)
             {
-                Debug.LogError($"UserScriptManager: updateprogressbar - \"progressnum\" の値 '{progressbarObj}' をintに変換できませんでした。エラー: {e.Message}");
+                Debug.LogError($"UserScriptManager: updateprogressbar - \"progressnum\" の値 '{progressNumObj}' をintに変換できませんでした。エラー: {e.Message}");
                 GoToTheNextLine();
                 return;
             }
