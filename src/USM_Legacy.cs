@@ -983,22 +983,22 @@ namespace NovelGame
         private const string FADE = "fade"; // フェード効果の名前
         private const string MOVETYPE_FADE = "fadecolor";
 
-        private const string FADEINTEXT1 = "color=blacktransparent; time=0.8;nextflag=false;visibled=false";
-        private const string FADEOUTTEXT1 = "name=fade; parent=screenfade;color=blacktransparent; visibled=true; scale=120";
-        private const string FADEOUTTEXT2 = "color=black; time=0.4;nextflag=false";
+        private const string SCREEN_FADE_IN_ACTION_SETTINGS = "color=blacktransparent; time=0.8;nextflag=false;visibled=false";
+        private const string SCREEN_FADE_IMAGE_SETTINGS = "name=fade; parent=screenfade;color=blacktransparent; visibled=true; scale=120";
+        private const string SCREEN_FADE_OUT_ACTION_SETTINGS = "color=black; time=0.4;nextflag=false";
 
         private void HandleScreenFadeOutCommand(string[] words)
         {
-            HandleEventsImage(FADEOUTTEXT1);
+            HandleEventsImage(SCREEN_FADE_IMAGE_SETTINGS);
             // These commands never call GoToTheNextLine on success. With nextflag=false in the
             // fade strings, the advance has to come from the move presentation finishing. The
             // returned flag is only stored.
-            nextFlag = HandleActionImage(FADE, MOVETYPE_FADE, FADEOUTTEXT2);
+            nextFlag = HandleActionImage(FADE, MOVETYPE_FADE, SCREEN_FADE_OUT_ACTION_SETTINGS);
         }
 
         private void HandleScreenFadeInCommand(string[] words)
         {
-            nextFlag = HandleActionImage(FADE, MOVETYPE_FADE, FADEINTEXT1);
+            nextFlag = HandleActionImage(FADE, MOVETYPE_FADE, SCREEN_FADE_IN_ACTION_SETTINGS);
         }
 
         private void HandleMoveImageCommand(string[] words)

@@ -153,9 +153,9 @@ namespace NovelGame
        // 画像関連
         const string FADE = "fade";                           // フェードタイプ
         const string MOVETYPE_FADE = "fadecolor";              // フェードアクション
-        const string FADEINTEXT1 = "color=blacktransparent; time=0.8;nextflag=false;visibled=false";
-        const string FADEOUTTEXT1 = "name=fade; parent=screenfade;color=blacktransparent; visibled=true; scale=120";
-        const string FADEOUTTEXT2 = "color=black; time=0.4;nextflag=false";
+        const string SCREEN_FADE_IN_ACTION_SETTINGS = "color=blacktransparent; time=0.8;nextflag=false;visibled=false";
+        const string SCREEN_FADE_IMAGE_SETTINGS = "name=fade; parent=screenfade;color=blacktransparent; visibled=true; scale=120";
+        const string SCREEN_FADE_OUT_ACTION_SETTINGS = "color=black; time=0.4;nextflag=false";
         const string FILE_CHARACTER_CSV_RELATIVE_PATH = "Texts/Novel_shikinuri/FileCharacter.csv";
         const string FILE_ITEM_CSV_RELATIVE_PATH = "Texts/Novel_shikinuri/FileItem.csv";
         const string FILE_INFO_CSV_RELATIVE_PATH = "Texts/Novel_shikinuri/FileInfo.csv";
@@ -855,13 +855,13 @@ namespace NovelGame
         private void HandleScreenFadeOutCommand(string[] words)
         {
             CurrentSessionStore.Instance.RebuildReadCacheAroundLine(CurrentLineNumber);
-            HandleEventsImage(FADEOUTTEXT1);
-            nextFlag = HandleActionImage(FADE, MOVETYPE_FADE, FADEOUTTEXT2);
+            HandleEventsImage(SCREEN_FADE_IMAGE_SETTINGS);
+            nextFlag = HandleActionImage(FADE, MOVETYPE_FADE, SCREEN_FADE_OUT_ACTION_SETTINGS);
         }
 
         private void HandleScreenFadeInCommand(string[] words)
         {
-            nextFlag = HandleActionImage(FADE, MOVETYPE_FADE, FADEINTEXT1);
+            nextFlag = HandleActionImage(FADE, MOVETYPE_FADE, SCREEN_FADE_IN_ACTION_SETTINGS);
         }
 
         private void HandleMoveImageCommand(string[] words)
