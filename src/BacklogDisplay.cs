@@ -159,10 +159,10 @@ namespace NovelGame
             GameObject instance = Instantiate(viewportContentsPrefab, content);
             // The prefab must have the name text as its first child and the ruby sentence as its
             // second.
-            GameObject obj1 = instance.transform.GetChild(0).gameObject;
-            GameObject obj2 = instance.transform.GetChild(1).gameObject;
-            TextMeshProUGUI textName = obj1.GetComponent<TextMeshProUGUI>();
-            TextMeshProRuby textSentence = obj2.GetComponent<TextMeshProRuby>();
+            GameObject nameObject = instance.transform.GetChild(0).gameObject;
+            GameObject sentenceObject = instance.transform.GetChild(1).gameObject;
+            TextMeshProUGUI textName = nameObject.GetComponent<TextMeshProUGUI>();
+            TextMeshProRuby textSentence = sentenceObject.GetComponent<TextMeshProRuby>();
 
             textName.text = nameText;
 

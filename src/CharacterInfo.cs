@@ -343,15 +343,14 @@ namespace NovelGame
                 {
                     foreach (CharacterIconData icon in data.characterIconData)
                     {
-                        CharacterIconData tempIcon = icon;
-                        if (tempIcon.iconType == iconType)
+                        if (icon.iconType == iconType)
                         {
-                            float defaultIconPositionX = 100.0f;
-                            float defaultIconPositionY = -50.0f;
-                            // The offsets are crossed: X gets -50 and Y gets +100. An icon at (10,
-                            // 20) returns (-40, 120). A miss returns Vector2.zero.
-                            return new Vector2(tempIcon.iconPosition.x + defaultIconPositionY
-                                , tempIcon.iconPosition.y + defaultIconPositionX);
+                            float defaultIconPositionY = 100.0f;
+                            float defaultIconPositionX = -50.0f;
+                            // X gets -50 and Y gets +100. An icon at (10, 20) returns (-40, 120). A
+                            // miss returns Vector2.zero.
+                            return new Vector2(icon.iconPosition.x + defaultIconPositionX
+                                , icon.iconPosition.y + defaultIconPositionY);
                         }
                     }
                 }                
