@@ -348,7 +348,7 @@ namespace NovelGame
             if (_scrollRect != null && totalItems > 1)
             {
                 // The first item maps to the top (1) and the last item to the bottom (0)
-                float normalizedPos = 1f - ((float)nextIndex / (float)Mathf.Max(1, totalItems - 1));
+                float normalizedPos = 1f - ((float)nextIndex / Mathf.Max(1, totalItems - 1));
                 _scrollRect.verticalNormalizedPosition = Mathf.Clamp01(normalizedPos);
             }
         }

@@ -325,8 +325,7 @@ namespace NovelGame
             }
             // The pool grows without limit: when every source is busy, a new component is added
             // and kept permanently.
-            AudioSource newSource = CreateAndPoolManagedAudioSource();
-            return newSource;
+            return CreateAndPoolManagedAudioSource();
         }
 
         private bool IsSkipActive()
