@@ -76,9 +76,9 @@ namespace NovelGame
         private Color _emphasisColorForMain = Color.yellow;
 
         // オート送り時、最後の文字が表示された後にこの時間が経過すると次の行に進みます。
-        private float autoWaitPhaseTime = 1.25f;
+        private float autoWaitPhaseTime = GameConstants.Text.AUTO_WAIT_PHASE_TIME;
         // スキップモード時の次の行に進むまでの待ち時間。
-        private float skipWaitPhaseTime = 0.1f;
+        private float skipWaitPhaseTime = GameConstants.Text.SKIP_WAIT_PHASE_TIME;
 
         [SerializeField]
         [Tooltip("文字送り効果音を鳴らす文字数の間隔。値が小さいほど頻繁に鳴る。(例: 1なら毎文字, 3なら3文字ごと)")]
@@ -276,7 +276,7 @@ namespace NovelGame
         {
             // Wait after a line is fully shown, from 0.1 s at 0 to 2.4 s at 1. The option value
             // 0.5 gives the field's initial 1.25 s.
-            autoWaitPhaseTime = 0.1f + (2.3f * time);
+            autoWaitPhaseTime = GameConstants.Text.DEFAULT_AUTO_DISPLAY_INTERCEPT + (GameConstants.Text.DEFAULT_AUTO_DISPLAY_MULTIPLIER * time);
         }
 
         /// <summary>
@@ -389,7 +389,7 @@ namespace NovelGame
             {
                 // Time.deltaTime scales with this too, so during skip the text feed and the wait
                 // timers below also run 50 times faster.
-                Time.timeScale = 50f; // 等倍の50倍
+                Time.timeScale = GameConstants.Text.SKIP_TIMESCALE; // 等倍の50倍
             }
             else
             {

@@ -26,8 +26,8 @@ namespace NovelGame
             ExitMethod = "instant";
             Position = Vector2.zero;
             Color = Color.white;
-            Time = 1.0f;
-            FontSize = 36;
+            Time = GameConstants.EffectText.DEFAULT_DISPLAY_TIME;
+            FontSize = GameConstants.EffectText.DEFAULT_FONT_SIZE;
             Text = "";
             NextFlag = false;
         }
@@ -272,7 +272,7 @@ namespace NovelGame
             // Alpha starts at 0 and rises over 0.7 seconds; with a 60 fps frame time of about
             // 0.0167 s that is roughly 42 frames.
             tmpText.alpha = 0;
-            float duration = 0.7f; // フェードイン秒数
+            float duration = GameConstants.EffectText.FADE_IN_DURATION; // フェードイン秒数
             float elapsedTime = 0f;
 
             while (elapsedTime < duration)
@@ -291,11 +291,11 @@ namespace NovelGame
             // the exit coroutine.
             _gameUpdateManager.TurnOnWaitMode();
 
-            float interval = 0.15f; // 1文字を表示する間隔
+            float interval = GameConstants.EffectText.TYPEWRITER_INTERVAL; // 1文字を表示する間隔
 
             // 1文字を実際に表示するまでのディレイタイム。
             // これを「効果音再生のため」に使用する。
-            float characterDisplayDelay = 0.13f;
+            float characterDisplayDelay = GameConstants.EffectText.TYPEWRITER_DELAY;
 
             // テキスト情報を確実に初期化
             tmpText.ForceMeshUpdate(false, false);
@@ -363,7 +363,7 @@ namespace NovelGame
         // フェードアウトコルーチン
         private IEnumerator FadeOutText(TMP_Text tmpText)
         {
-            float duration = 1f; // フェードアウト秒数
+            float duration = GameConstants.EffectText.FADE_OUT_DURATION; // フェードアウト秒数
             float elapsedTime = 0f;
             // Fades from the current alpha rather than from 1, so a text still fading in goes down
             // from wherever it is.
