@@ -388,18 +388,18 @@ namespace NovelGame
 
             float elapsedTime = 0f;
             // 最初の横揺れ（ストラット）
-            float shakeTime = animationTime * 0.15f;
+            float shakeTime = animationTime * GameConstants.Animation.KNOCKDOWN_ANTICIPATION_RATIO;
             // 倒れる動作の時間
-            float fallTime = animationTime * 0.85f;
+            float fallTime = animationTime * GameConstants.Animation.KNOCKDOWN_FALL_RATIO;
             // ストラット（前のめり）の最大角度
-            float maxStrutAngle = -8f;
+            float maxStrutAngle = GameConstants.Animation.KNOCKDOWN_ANTICIPATION_ANGLE;
             // 倒れきる角度
-            float fallEndAngle = 120f;
+            float fallEndAngle = GameConstants.Animation.KNOCKDOWN_OVERSHOOT_ANGLE;
             // 着地後の待ち時間
-            float slamMotionDelay = 0.2f;
+            float slamMotionDelay = GameConstants.Animation.CAMERA_SHAKE_DURATION;
             // カメラシェイクの強さ
-            float cameraShakeMagnitude = 12.0f;
-            float cameraShakeRotation = 1.5f;
+            float cameraShakeMagnitude = GameConstants.Animation.CAMERA_SHAKE_MAGNITUDE;
+            float cameraShakeRotation = GameConstants.Animation.CAMERA_SHAKE_ROTATION_MAGNITUDE;
 
             // If animationTime is zero, shakeTime is zero and this loop is skipped entirely.
             while (elapsedTime < shakeTime)
@@ -1318,14 +1318,14 @@ namespace NovelGame
                 float seedZ = Random.value * 100f;
 
                 // シェイクの振動数 (値が大きいほど細かく揺れる)
-                var frequency = 25f;
+                var frequency = GameConstants.Camera.SHAKE_FREQUENCY;
 
                 while (elapsed < duration)
                 {
                     // 減衰率を計算 (徐々に小さく)
                     float complete = elapsed / duration;
                     // Squared falloff: halfway through, the shake is at a quarter of its strength.
-                    float damping = Mathf.Pow(1.0f - complete, 2.0f); // 二乗にすることでより自然に減衰
+                    float damping = Mathf.Pow(1.0f - complete, GameConstants.Camera.SHAKE_DECAY_POWER); // 二乗にすることでより自然に減衰
 
                     float currentMagnitude = magnitude * damping;
                     float currentRotationMagnitude = rotationMagnitude * damping;
