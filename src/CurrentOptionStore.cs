@@ -57,10 +57,10 @@ namespace NovelGame
         static readonly CurrentOptionStore _instance = new CurrentOptionStore();
 
         /// <summary>기본값으로 설정합니다.</summary>
-        float _bgmVolume   = 0.75f;
-        float _seVolume    = 0.75f;
-        float _textSpeed   = 0.75f;
-        float _autoDisplay = 0.5f;
+        float _bgmVolume   = GameConstants.Option.DEFAULT_BGM_VOLUME;
+        float _seVolume    = GameConstants.Option.DEFAULT_SE_VOLUME;
+        float _textSpeed   = GameConstants.Option.DEFAULT_TEXT_SPEED;
+        float _autoDisplay = GameConstants.Option.DEFAULT_AUTO_DISPLAY;
         bool  _readSkipEnabled = true;
         bool  _textSeEnabled   = true;
 
@@ -128,10 +128,10 @@ namespace NovelGame
         public void ResetToDefaults()
         {
             // ⚠ 기본값은 OptionControlManager.LoadOrInitialize()의 기본값과 일치해야 합니다.
-            _bgmVolume   = 0.75f;
-            _seVolume    = 0.75f;
-            _textSpeed   = 0.75f;
-            _autoDisplay = 0.5f;
+            _bgmVolume   = GameConstants.Option.DEFAULT_BGM_VOLUME;
+            _seVolume    = GameConstants.Option.DEFAULT_SE_VOLUME;
+            _textSpeed   = GameConstants.Option.DEFAULT_TEXT_SPEED;
+            _autoDisplay = GameConstants.Option.DEFAULT_AUTO_DISPLAY;
             _readSkipEnabled = true;
             _textSeEnabled   = true;
         }

@@ -480,10 +480,10 @@ namespace NovelGame
         {
             return new CurrentOptionStore.OptionState
             {
-                BgmVolume = GetBarValue(_bgmBar, 0.75f),
-                SeVolume = GetBarValue(_seBar, 0.75f),
-                TextSpeed = GetBarValue(_textSpeedBar, 0.75f),
-                AutoDisplay = GetBarValue(_autoDisplayBar, 0.5f),
+                BgmVolume = GetBarValue(_bgmBar, GameConstants.Option.DEFAULT_BGM_VOLUME),
+                SeVolume = GetBarValue(_seBar, GameConstants.Option.DEFAULT_SE_VOLUME),
+                TextSpeed = GetBarValue(_textSpeedBar, GameConstants.Option.DEFAULT_TEXT_SPEED),
+                AutoDisplay = GetBarValue(_autoDisplayBar, GameConstants.Option.DEFAULT_AUTO_DISPLAY),
                 ReadSkipEnabled = _isReadSkipActive,
                 TextSeEnabled = _isTextSeActive
             };

@@ -13,20 +13,20 @@ namespace NovelGame
     {
         [Header("Audio")]
         [SerializeField, Range(0f, 1f)]
-        private float _bgmVolume = 0.75f;
+        private float _bgmVolume = GameConstants.Option.DEFAULT_BGM_VOLUME;
 
         [SerializeField, Range(0f, 1f)]
-        private float _seVolume = 0.75f;
+        private float _seVolume = GameConstants.Option.DEFAULT_SE_VOLUME;
 
         [Header("Text")]
         [SerializeField, Range(0f, 1f)]
-        private float _textSpeed = 0.75f;
+        private float _textSpeed = GameConstants.Option.DEFAULT_TEXT_SPEED;
 
         /// <summary>
         /// Also a 0..1 slider value, used as the default for auto-advance.
         /// </summary>
         [SerializeField, Range(0f, 1f)]
-        private float _autoDisplay = 0.5f;
+        private float _autoDisplay = GameConstants.Option.DEFAULT_AUTO_DISPLAY;
 
         [Header("Flags")]
         [SerializeField]

@@ -393,12 +393,12 @@ namespace NovelGame
         /// </summary>
         private void PublishCurrentOptionState()
         {
-            // A missing slider is published as the fallback shown here, 0.75 for the first three
-            // and 0.5 for auto display.
-            float bgm = _bgmSlider != null ? _bgmSlider.value : 0.75f;
-            float se = _seSlider != null ? _seSlider.value : 0.75f;
-            float textSpeed = _textSpeedSlider != null ? _textSpeedSlider.value : 0.75f;
-            float autoDisplay = _autoDisplaySlider != null ? _autoDisplaySlider.value : 0.5f;
+            // A missing slider is published as its option default, 0.75 for the first three and
+            // 0.5 for auto display.
+            float bgm = _bgmSlider != null ? _bgmSlider.value : GameConstants.Option.DEFAULT_BGM_VOLUME;
+            float se = _seSlider != null ? _seSlider.value : GameConstants.Option.DEFAULT_SE_VOLUME;
+            float textSpeed = _textSpeedSlider != null ? _textSpeedSlider.value : GameConstants.Option.DEFAULT_TEXT_SPEED;
+            float autoDisplay = _autoDisplaySlider != null ? _autoDisplaySlider.value : GameConstants.Option.DEFAULT_AUTO_DISPLAY;
 
             CurrentOptionStore.Instance.ApplyOptionState(new CurrentOptionStore.OptionState
             {

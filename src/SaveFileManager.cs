@@ -276,10 +276,10 @@ namespace NovelGame
                 saveLoadFiles = LoadSnapshotValueOrFallback(SaveLoadFileKey, saveFileName, CreateDefaultSaveFiles());
                 _currentOptionStore.ApplyOptionState(new CurrentOptionStore.OptionState
                 {
-                    BgmVolume = LoadSnapshotValueOrFallback(BgmVolumeKey, saveFileName, 0.75f),
-                    SeVolume = LoadSnapshotValueOrFallback(SeVolumeKey, saveFileName, 0.75f),
-                    TextSpeed = LoadSnapshotValueOrFallback(TextSpeedKey, saveFileName, 0.75f),
-                    AutoDisplay = LoadSnapshotValueOrFallback(AutoDisplayKey, saveFileName, 0.5f),
+                    BgmVolume = LoadSnapshotValueOrFallback(BgmVolumeKey, saveFileName, GameConstants.Option.DEFAULT_BGM_VOLUME),
+                    SeVolume = LoadSnapshotValueOrFallback(SeVolumeKey, saveFileName, GameConstants.Option.DEFAULT_SE_VOLUME),
+                    TextSpeed = LoadSnapshotValueOrFallback(TextSpeedKey, saveFileName, GameConstants.Option.DEFAULT_TEXT_SPEED),
+                    AutoDisplay = LoadSnapshotValueOrFallback(AutoDisplayKey, saveFileName, GameConstants.Option.DEFAULT_AUTO_DISPLAY),
                     ReadSkipEnabled = LoadSnapshotValueOrFallback(ReadSkipKey, saveFileName, true),
                     TextSeEnabled = LoadSnapshotValueOrFallback(TextSeKey, saveFileName, true)
                 });
