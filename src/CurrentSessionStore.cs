@@ -341,8 +341,8 @@ namespace NovelGame
         /// </summary>
         public void RebuildReadCacheAroundLine(int centerLineNumber)
         {
-            const int cachePastLineCount = 100;
-            const int cacheFutureLineCount = 300;
+            const int cachePastLineCount = GameConstants.Save.READ_CACHE_BEFORE_LINES;
+            const int cacheFutureLineCount = GameConstants.Save.READ_CACHE_AFTER_LINES;
 
             _readCacheStartLine = Math.Max(0, centerLineNumber - cachePastLineCount);
             _readCacheEndLine = centerLineNumber + cacheFutureLineCount;

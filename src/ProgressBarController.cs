@@ -21,7 +21,7 @@ namespace NovelGame
         [Tooltip("バーの進捗が100%の時のImageのFill Amount (通常は1) または RectTransformの目標幅")]
         [SerializeField] private float fullProgressValue = 1f;
         [Tooltip("アニメーションの総時間 (秒)。0以下の場合は即時反映。")]
-        [SerializeField] private float animationDuration = 0.5f;
+        [SerializeField] private float animationDuration = GameConstants.Progress.DEFAULT_ANIMATION_DURATION;
 
         [Header("Color Settings")]
         [Tooltip("進行度に応じたバーの色のグラデーション")]

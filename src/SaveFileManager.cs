@@ -448,7 +448,7 @@ namespace NovelGame
                     && progressNumEntry.value is int num)
                 {
                     // Clamped to 0 to 100, e.g. a stored 130 becomes 100 and -5 becomes 0.
-                    progressNum = Mathf.Clamp(num, 0, 100);
+                    progressNum = Mathf.Clamp(num, GameConstants.Progress.MIN_PROGRESS_VALUE, GameConstants.Progress.MAX_PROGRESS_VALUE);
                 }
             }
 
@@ -558,7 +558,7 @@ namespace NovelGame
 
         private static SaveLoadFile[] CreateDefaultSaveFiles()
         {
-            SaveLoadFile[] defaultFiles = new SaveLoadFile[20];
+            SaveLoadFile[] defaultFiles = new SaveLoadFile[GameConstants.Save.MAX_SAVE_SLOTS];
             for (int i = 0; i < defaultFiles.Length; i++)
             {
                 // Slot numbers are 1-based, matching the num argument of SetSaveLoadFile.

@@ -2253,7 +2253,7 @@ namespace NovelGame
             }
 
             // 3. 値を0～100%の範囲にクランプ (VariablesManagerの値も更新)
-            int clampedPercentage = Mathf.Clamp(currentPercentage, 0, 100);
+            int clampedPercentage = Mathf.Clamp(currentPercentage, GameConstants.Progress.MIN_PROGRESS_VALUE, GameConstants.Progress.MAX_PROGRESS_VALUE);
             if (clampedPercentage != currentPercentage)
             {
                 VariablesManager.SetVariable("progressnum", "=", clampedPercentage.ToString(), "int"); // クランプされた値を再度設定

@@ -2596,7 +2596,7 @@ namespace NovelGame
                 return;
             }
 
-            int clampedValue = Mathf.Clamp(progressBarValue, 0, 100);
+            int clampedValue = Mathf.Clamp(progressBarValue, GameConstants.Progress.MIN_PROGRESS_VALUE, GameConstants.Progress.MAX_PROGRESS_VALUE);
             if (clampedValue != progressBarValue)
             {
                 VariablesManager.SetVariable("progressnum", "=", clampedValue.ToString(), "int");
