@@ -29,12 +29,12 @@ namespace NovelGame
         private int _currentSourceIndex = 0;  // GetAvailableAudioSource用のインデックス保持
 
         [Header("Audio Configuration")]
-        [SerializeField] private int _audioSourceCount = 4;  // Number of AudioSources to create for crossfading
+        [SerializeField] private int _audioSourceCount = GameConstants.Audio.BGM_AUDIO_SOURCE_COUNT;  // Number of AudioSources to create for crossfading
 
         private List<AudioSource> _audioSources = new List<AudioSource>();  // AudioSource list
 
         [Header("Crossfade Settings")]
-        [SerializeField] private float _defaultCrossfadeDuration = 1.0f;  // Default crossfade duration
+        [SerializeField] private float _defaultCrossfadeDuration = GameConstants.Audio.DEFAULT_CROSSFADE_DURATION;  // Default crossfade duration
         [SerializeField] private AnimationCurve _fadeInCurve = AnimationCurve.EaseInOut(0, 0, 1, 1);
         [SerializeField] private AnimationCurve _fadeOutCurve = AnimationCurve.EaseInOut(0, 1, 1, 0);
 
@@ -1153,7 +1153,7 @@ namespace NovelGame
             }
 
             // Minus 80 dB is the usual silent floor of an AudioMixer parameter.
-            float targetVolumeDB = -80f;
+            float targetVolumeDB = GameConstants.Audio.MIN_DB;
 
             float elapsed = 0f;
             while (elapsed < duration)

@@ -51,7 +51,7 @@ namespace NovelGame
         /// Decibel offset added at full slider volume in SetVolume; 1.0 maps to +7.5 dB and 0.5 to
         /// about +1.5 dB.
         /// </summary>
-        [SerializeField] private float maxDB = 7.5f;
+        [SerializeField] private float maxDB = GameConstants.Audio.MAX_DB;
 
 
         // SE name -> SENamedClip dictionary
@@ -62,7 +62,7 @@ namespace NovelGame
 
         [Header("Playback Configuration")]
         [Tooltip("Initial pool size for managed SE AudioSources.")]
-        [SerializeField] private int _initialManagedPoolSize = 3; // 管理用AudioSourceの初期プールサイズ
+        [SerializeField] private int _initialManagedPoolSize = GameConstants.Audio.SE_INITIAL_MANAGED_POOL_SIZE; // 管理用AudioSourceの初期プールサイズ
 
         [Tooltip("AudioMixer group name used for SE output.")]
         [SerializeField] private string _seMixerGroupName = "SE";
@@ -679,14 +679,14 @@ namespace NovelGame
             // mixer.
             if (volume <= 0.0001f)
             {
-                mixerVolume = -80f;
+                mixerVolume = GameConstants.Audio.MIN_DB;
             }
             else
             {
                 // 20·log10 converts linear gain to decibels: 0.1 gives maxDB - 20 dB and 1.0 gives
                 // maxDB; inputs above 1 are clamped.
                 mixerVolume = maxDB + Mathf.Log10(Mathf.Clamp(volume, 0.0001f, 1.0f)) * 20f;
-                mixerVolume = Mathf.Max(mixerVolume, -80f);
+                mixerVolume = Mathf.Max(mixerVolume, GameConstants.Audio.MIN_DB);
             }
 
             if (audioMixer != null && !string.IsNullOrEmpty(_seMixerGroupName))
