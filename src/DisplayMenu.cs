@@ -40,8 +40,8 @@ namespace NovelGame
         private const float INPUT_COOLDOWN = 0.1f;
         private float _lastInputTime;
 
-        [SerializeField][Range(0f, 1f)] private float _normalAlpha = 0.5f;
-        [SerializeField][Range(0f, 1f)] private float _hoverAlpha = 1f;
+        [SerializeField][Range(0f, 1f)] private float _normalAlpha = GameConstants.UI.NORMAL_ALPHA;
+        [SerializeField][Range(0f, 1f)] private float _hoverAlpha = GameConstants.UI.HOVER_ALPHA;
 
         // オート・スキップ・メニュー・ログの状態フラグ
         private bool _isActiveAuto = false;
@@ -209,9 +209,9 @@ namespace NovelGame
                 _highlightImages.Add(img);
             }
 
-            int startX = 160;
+            int startX = GameConstants.UI.BUTTON_LEFT_X;
             int spacing = 220;
-            int yPos = 470;
+            int yPos = GameConstants.UI.BUTTON_Y;
             
             // Buttons sit 220 px apart starting at x=160: 160, 380, 600, 820, all at y=470.
             _menuButtonInstance.GetComponent<RectTransform>().anchoredPosition = new Vector2(startX, yPos);
