@@ -124,7 +124,7 @@ namespace NovelGame
 
                 // The legacy layout builds at most the newest 100 lines, e.g. 250 lines start at
                 // index 150.
-                const int displayCount = 100;
+                const int displayCount = GameConstants.BackLog.MAX_LOG_COUNT;
                 int start = Mathf.Max(0, backlogLogTextList.Count - displayCount);
                 for (int i = start; i < backlogLogTextList.Count; i++)
                 {

@@ -144,7 +144,7 @@ namespace NovelGame
 
             // Normalises speed so 50 gives a rate of 1, which scales the transition and display
             // timers. Zero or a negative value falls back to 50, so the rate is 1.
-            float speedRate = (scrollSpeed > 0f ? scrollSpeed : 50f) / 50f;
+            float speedRate = (scrollSpeed > 0f ? scrollSpeed : GameConstants.StaffRoll.DEFAULT_SCROLL_SPEED) / GameConstants.StaffRoll.DEFAULT_SCROLL_SPEED;
             StartCoroutine(PlayCsvEntriesCoroutine(entries, speedRate, ParseCsvAnimationStyle(animationStyle)));
         }
 
@@ -317,7 +317,7 @@ namespace NovelGame
             // Vertical speed is 50 units per second times speedRate, and StartCsvRoll divides by
             // 50, so this works out to the scrollSpeed passed in. The floor of 0.01 keeps the loop
             // moving toward endY.
-            float normalSpeed = Mathf.Max(0.01f, 50f * speedRate);
+            float normalSpeed = Mathf.Max(0.01f, GameConstants.StaffRoll.DEFAULT_SCROLL_SPEED * speedRate);
             containerRect.anchoredPosition = new Vector2(0f, currentY);
 
             while (currentY < endY)

@@ -2294,7 +2294,7 @@ namespace NovelGame
             string textContent = textFile.text;
 
             // デフォルトのパラメータ
-            float staffRollSpeed = 50f;
+            float staffRollSpeed = GameConstants.StaffRoll.DEFAULT_SCROLL_SPEED;
             bool staffRollSkippable = false;
 
             // パラメータ文字列を解析
