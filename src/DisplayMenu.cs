@@ -570,7 +570,7 @@ namespace NovelGame
 
             if (_gameManager != null)
             {
-                _gameManager.ReapplyRuntimeOptionsFromCos();
+                _gameManager.ReapplyRuntimeOptionsFromOptionStore();
             }
 
             GameEvents.Trigger.SkipModeToggled(false);
@@ -716,7 +716,7 @@ namespace NovelGame
             }
             if (!_isActiveSkip && _gameManager != null)
             {
-                _gameManager.ReapplyRuntimeOptionsFromCos();
+                _gameManager.ReapplyRuntimeOptionsFromOptionStore();
             }
 
             GameEvents.Trigger.SkipModeToggled(_isActiveSkip);

@@ -610,7 +610,7 @@ namespace NovelGame
             GameManager gm = FindFirstObjectByType<GameManager>();
             if (gm != null)
             {
-                gm.ReapplyRuntimeOptionsFromCos();
+                gm.ReapplyRuntimeOptionsFromOptionStore();
             }
         }
 

@@ -119,12 +119,12 @@ namespace NovelGame
 
             if (_isInitializingFromLoad)
             {
-                ApplyLoadedSessionStateFromCss();
+                ApplyLoadedSessionStateFromSessionStore();
             }
 
             // Options are applied after the loaded state so that current option values override
             // anything the restore set.
-            ApplyRuntimeOptionsFromCos();
+            ApplyRuntimeOptionsFromOptionStore();
             FinalizeInitialization();
         }
 
@@ -152,7 +152,7 @@ namespace NovelGame
             }
         }
 
-        private void ApplyLoadedSessionStateFromCss()
+        private void ApplyLoadedSessionStateFromSessionStore()
         {
             CurrentSessionStore currentSessionStore = CurrentSessionStore.Instance;
             List<ImageInfo> imageInfo = currentSessionStore.SaveImageInfo;
@@ -200,7 +200,7 @@ namespace NovelGame
             }
         }
 
-        private void ApplyRuntimeOptionsFromCos()
+        private void ApplyRuntimeOptionsFromOptionStore()
         {
             CurrentOptionStore.OptionRequest optionRequest = CurrentOptionStore.Instance.CreateOptionRequest();
             ApplyRuntimeAudioOptions(optionRequest);
@@ -346,9 +346,9 @@ namespace NovelGame
             return CurrentOptionStore.Instance.CreateOptionRequest();
         }
 
-        public void ReapplyRuntimeOptionsFromCos()
+        public void ReapplyRuntimeOptionsFromOptionStore()
         {
-            ApplyRuntimeOptionsFromCos();
+            ApplyRuntimeOptionsFromOptionStore();
         }
     }
 }
