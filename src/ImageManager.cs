@@ -823,9 +823,8 @@ namespace NovelGame
             IconType enumIconType;
             if (!Enum.TryParse(iconName, true, out enumIconType))
             {
-                // An unknown icon type advances the script here as well as returning null.
+                // An unknown icon type returns null; the caller advances the script.
                 Debug.LogWarning($"moveimage command: Unknown action type '{iconName}' in line {CurrentLineNumber}. Command ignored.");
-                GoToNextLineFromImageCommand();
                 return null;
             }
 

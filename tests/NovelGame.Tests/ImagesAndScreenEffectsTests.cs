@@ -41,6 +41,8 @@ namespace NovelGame.Tests
                 "com,,putimage,name=letter; sprite=ev_letter; parent=event; x=100; y=50; scale=150; color=red_50",
                 "com,,puticon,alice,question,seflag=false; wait=100",
                 ",bob,Bob,A letter.",
+                "com,,puticon,alice,nosuchicon,",
+                ",,,No such icon.",
                 "com,,cutin,cut_flash,alice,smile",
                 ",,,After the cut-in.",
                 "com,,removeimage,letter",
@@ -70,6 +72,8 @@ namespace NovelGame.Tests
             game.Do("wait 1");
             Assert.Equal("A letter.", Shown(game));
             Assert.Null(Line(game, "Chara/alice/alice's icon Question"));
+            // An unknown icon is passed over, and the line after it is shown.
+            Assert.Equal("No such icon.", Next(game));
 
             game.Do("key enter");
             Assert.Equal("Canvas/CutinDisplay/CutinImage: [cut_flash]", Line(game, "CutinDisplay/CutinImage"));
