@@ -1455,11 +1455,12 @@ namespace NovelGame
             }
 
             // The image name must match exactly, with case, unlike the character lookup below.
-            // When an image is not found the script does not advance.
+            // When an image is not found the command is skipped and the script advances.
             ImageInfo imageInfo = LegacyImagePresentationBridge.GetImageInfo().FirstOrDefault(info => info.imageName == imageName);
             if (imageInfo == null)
             {
                 Debug.LogWarning("No ImageInfo found for imageName: " + imageName);
+                GoToTheNextLine();
                 return false; // 終了
             }
 
@@ -1468,6 +1469,7 @@ namespace NovelGame
             if (charaInfo == null)
             {
                 Debug.LogWarning("USM_Legacy: CharacterInfo is null. moveimage command was skipped.");
+                GoToTheNextLine();
                 return false;
             }
             CharacterInfo.CharacterData character = charaInfo.GetAllCharacters().FirstOrDefault(c => c.SpriteName.Equals(imageName, StringComparison.OrdinalIgnoreCase));
@@ -1480,6 +1482,7 @@ namespace NovelGame
                 if (character == null)
                 {
                     Debug.LogWarning($"Character with name '{imageName}' not found.");
+                    GoToTheNextLine();
                     return false; // キャラクターが見つからない場合は終了
                 }
 
