@@ -16,6 +16,7 @@ namespace NovelGame
         private const string TypeString = "string";
         private Dictionary<string, VariableEntry> variables;
         private static readonly Regex VariableReferenceRegex = new Regex(@"v\[(\w+)\]");
+        private static readonly Regex ArithmeticRegex = new Regex(@"^[\d\s.+\-*/%()]*\d[\d\s.+\-*/%()]*$");
         private static readonly Regex ComparisonRegex =
             new Regex(@"^\s*(.+?)\s*(==|!=|<=|>=|<|>)\s*(.+?)\s*$");
         /// <summary>
@@ -87,8 +88,8 @@ namespace NovelGame
             if (lowerValue == "true" || lowerValue == "false")
                 return TypeBool;
 
-            // 数値の判定
-            if (IsNumeric(value))
+            // 数値の判定（数値だけの四則演算式も数値とする）
+            if (IsNumeric(value) || ArithmeticRegex.IsMatch(value))
             {
                 // 小数点を含む場合はfloat型
                 if (value.Contains(".") || value.Contains(","))
@@ -461,6 +462,13 @@ namespace NovelGame
                 rightValue = rightBool;
             }
 
+            // An order between a number and text, such as a never-set variable, is false, as == is.
+            if (operatorSymbol != "==" && operatorSymbol != "!=" && leftValue.GetType() != rightValue.GetType())
+            {
+                Debug.LogError("Cannot order values of different types: " + expression);
+                return "F";
+            }
+
             // 演算子に基づいて比較
             switch (operatorSymbol)
             {
@@ -469,8 +477,6 @@ namespace NovelGame
                 case "!=":
                     return leftValue.Equals(rightValue) ? "F" : "T";
                 case "<":
-                    // Comparer.Default throws ArgumentException when one operand is a double and
-                    // the other a string, for example "3 < abc".
                     return System.Collections.Comparer.Default.Compare(leftValue, rightValue) < 0 ? "T" : "F";
                 case "<=":
                     return System.Collections.Comparer.Default.Compare(leftValue, rightValue) <= 0 ? "T" : "F";

@@ -50,7 +50,8 @@ namespace NovelGame.Tests
                     "com,,chapter,Day One",
                     "com,,setvar,int,score,=,5",
                     "com,,setvar,int,score,+=,3",
-                    ",,,Score is v[score].",
+                    "com,,setvar,auto,next,=,v[score]+1",
+                    ",,,Score is v[score] then v[next].",
                     "com,,changefile,side,arguments=tea,2,6;types=string,int,int;tagname=sub,",
                     ",,,Back from the side file.",
                     "com,,tagjump,t1",
@@ -76,7 +77,7 @@ namespace NovelGame.Tests
                     "com,,debugjump,home")));
             game.NewGame();
             Assert.Equal("Day One", CurrentSessionStore.Instance.ChapterName);
-            Assert.Equal(new[] { "Score is 8.", "In the side file: tea 2 6.", "Back from the side file.", "After tagjump.", "After debugjump.", "Cheatjump passed over." },
+            Assert.Equal(new[] { "Score is 8 then 9.", "In the side file: tea 2 6.", "Back from the side file.", "After tagjump.", "After debugjump.", "Cheatjump passed over." },
                 Read(game, 6));
 
             // The gate is the editor tool's; in the game it stays off.
@@ -98,6 +99,7 @@ namespace NovelGame.Tests
                 ("v[flag] != true", false),
                 ("(v[flag] == true) AND NOT v[off]", true),
                 ("v[off] == true OR v[score] > 7", true),
+                ("v[never] > 3", false),
             };
             var lines = new List<string>
             {
