@@ -192,9 +192,16 @@ namespace NovelGame.WindowSystem
                     return;
                 }
 
-                // Pops whatever is on top of the stack, not this window in particular. Hiding
-                // windows out of order pops the wrong entry.
-                windowManager.PopWindow();
+                // Only this window's own entry leaves the stack: popped when on top, else taken
+                // from under the top; a window that was never pushed removes nothing.
+                if (windowManager.GetTopWindow() == (IWindow)this)
+                {
+                    windowManager.PopWindow();
+                }
+                else
+                {
+                    windowManager.RemoveWindow(this);
+                }
 
                 OnWindowHidden();
             }

@@ -224,6 +224,31 @@ namespace NovelGame.WindowSystem
             }
         }
 
+        /// <summary>
+        /// Takes a window's entry out from under the top, keeping the order of the others. The
+        /// root window is never removed.
+        /// </summary>
+        public void RemoveWindow(IWindow window)
+        {
+            EnsureRootOnStack();
+
+            var above = new Stack<IWindow>();
+            while (_windowStack.Count > 1 && _windowStack.Peek() != window)
+            {
+                above.Push(_windowStack.Pop());
+            }
+
+            if (_windowStack.Count > 1)
+            {
+                _windowStack.Pop();
+            }
+
+            while (above.Count > 0)
+            {
+                _windowStack.Push(above.Pop());
+            }
+        }
+
         public IWindow GetTopWindow()
         {
             try

@@ -33,7 +33,10 @@ namespace NovelGame.Tests
                 "com,,else,",
                 ",,,A walk then.",
                 "com,,ifend,");
-            game.NewGame().Do("wait 1", "click Have tea", "wait 1");
+            // No to the menu's title question keeps the choice's own window on top of the window stack.
+            game.NewGame().Do("wait 1", "click MenuButton(Clone)", "key up", "key enter", "click No", "key escape");
+            Assert.IsType<WindowSystem.ChoicesWindowAdapter>(WindowSystem.WindowManager.Instance.GetTopWindow());
+            game.Do("click Have tea", "wait 1");
             Assert.Equal("Tea it is.", Shown(game));
             Assert.Empty(game.Lines("Go for a walk"));
 
