@@ -1211,9 +1211,9 @@ namespace NovelGame
                 if (source != null)
                 {
                     source.Pause();
-                    // Volume is zeroed so a later immediate ResumeBGM stays silent until the
-                    // volume is set again.
-                    source.volume = 0f;
+                    // The volume from before the fade is put back, so an immediate ResumeBGM is
+                    // heard; a fading resume starts again from silence.
+                    source.volume = startVolumes[source];
                 }
             }
 

@@ -20,6 +20,10 @@ namespace NovelGame.Tests
                 ",,,Paused.",
                 "com,,resumebgm,fade=false",
                 ",,,Resumed.",
+                "com,,pausebgm,time=0.5",
+                ",,,Faded to a pause.",
+                "com,,resumebgm,fade=false",
+                ",,,Resumed at once.",
                 "com,,playbgm,morning,fade=false;fadeout=true;fadetime=1",
                 ",,,Morning again.",
                 "com,,stopbgm,fadetime=1",
@@ -41,6 +45,11 @@ namespace NovelGame.Tests
             Assert.Single(game.Lines("BGMManager: ♪ seamless_loop vol 0.40"));
 
             game.Do("key enter", "wait 3");
+            Assert.Single(game.Lines("BGMManager: ♪ seamless_loop (paused) vol 0.40"));
+            game.Do("key enter");
+            Assert.Single(game.Lines("BGMManager: ♪ seamless_loop vol 0.40"));
+            // A pause that fades out, then a resume without one: the track is heard at its volume again.
+            game.Do("key enter", "key enter", "wait 1");
             Assert.Single(game.Lines("BGMManager: ♪ seamless_loop (paused) vol 0.40"));
             game.Do("key enter");
             Assert.Single(game.Lines("BGMManager: ♪ seamless_loop vol 0.40"));
