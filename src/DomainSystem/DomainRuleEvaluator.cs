@@ -236,7 +236,14 @@ namespace NovelGame.DomainSystem
                 return new SessionVariableValue((float)arithmeticValue);
             }
 
-            // Anything unresolved is kept as text, with its type inferred and any quotes removed.
+            // A never-set variable reference is Empty, as the compound operators treat it, so it
+            // neither counts as true nor sorts above a number. Anything else unresolved is kept
+            // as text, with its type inferred and any quotes removed.
+            if (TryExtractBracketValue(normalized, "v[", out _))
+            {
+                return SessionVariableValue.Empty;
+            }
+
             return SessionVariableValue.FromInferredText(Unquote(normalized));
         }
 
